@@ -1,0 +1,8 @@
+namespace ZalteTra {
+   public struct BuildNumber {
+      public int iProductMajor;
+      public int iProductMinor;
+      public int iBuildMajor;
+      public int iBuildMinor;
+   }
+}

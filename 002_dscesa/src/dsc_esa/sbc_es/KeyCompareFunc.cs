@@ -1,0 +1,5 @@
+using System;
+
+namespace ZalteTra {
+   public delegate Type KeyCompareFunc<ItemObject, Type>(ItemObject item);
+}
