@@ -759,6 +759,38 @@ namespace ZalteTra
 			}
 			return strPath;
 		}
+
+		/// <summary>
+		/// Gets the work directory.
+		/// </summary>
+		/// <returns>
+		/// return work directory path.
+		/// </returns>
+		/// <exception cref='Exception'>
+		/// the value is not set in the .ini file.
+		/// </exception>
+		public static string GetWorkDir ()
+		{
+			string strPath = IniReadValue("PATHES", "gv_rw_work");
+			if (strPath == string.Empty)
+			{
+				throw new Exception("There is not set value in the section [PATHES]:[gv_rw_work]");
+			}
+			return strPath;
+		}
+
+		/// <summary>
+		/// Gets the timeout set by SBC_ES_TIMEOUT in seconds.
+		/// </summary>
+		/// <returns>
+		/// the timeout in milliseconds, 0 where it is unset.
+		/// </returns>
+		public static int GetTimeout ()
+		{
+			int iSeconds = 0;
+			int.TryParse(Environment.GetEnvironmentVariable("SBC_ES_TIMEOUT"), out iSeconds);
+			return iSeconds * 1000;
+		}
 	}
 
 	public class SQLMain

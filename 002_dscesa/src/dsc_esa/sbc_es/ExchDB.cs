@@ -1,7 +1,6 @@
 using System;
 using System.Management.Automation;
 using System.Runtime.InteropServices;
-using helper;
 
 namespace ZalteTra {
    [ComVisible(true)]

@@ -8,7 +8,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Runtime.InteropServices;
 using Microsoft.Exchange.WebServices.Data;
 using System.Web;
-using helper;
 
 namespace ZalteTra {
     [ComVisible(true)]

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Web;
 
-using helper;
 namespace ZalteTra {
    [ComVisible(true)]
    [Guid("62F5AB32-B77D-4d53-8146-FF4D6C4BA819")]

@@ -59,6 +59,11 @@ namespace ZalteTra
             }
         }
 
+        public Browse(string[] arrObjects)
+            : base((Object[])arrObjects)
+        {
+        }
+
         protected void Initialize()
         {
         }
@@ -166,7 +171,7 @@ namespace ZalteTra
         public void PrintServers()
         {
             // method supported independed on environment using powersehll
-            ArrayList serverlist = ExchangeManagementShell.Create(true).GetMailboxServers();
+            System.Collections.Specialized.StringCollection serverlist = ExchangeManagementShell.Create(true).GetMailboxServers();
             foreach (string srvname in serverlist)
             {
                 Console.WriteLine("Mailbox Server <{0}>", srvname);
@@ -261,6 +266,7 @@ namespace ZalteTra
     {
         private ExchangeManagementShell m_exMgmtShell;
         private MslFileParser m_mslFilePerser;
+        private string m_strRelocPattern = "";
 
         public MailboxRestore()
             : base((Object[])null)
@@ -299,6 +305,11 @@ namespace ZalteTra
             }
         }
 
+        public MailboxRestore(MslFileParser mslFileParser, string strRelocPattern) : this(mslFileParser)
+        {
+            m_strRelocPattern = strRelocPattern;
+        }
+
         public override void Execute()
         {
             try
@@ -329,7 +340,7 @@ namespace ZalteTra
                     {
                         if (serv_obj.Type == EType.D_MAILBOX_DATABASE)
                         {
-                            m_exMgmtShell.NewRestoreRequest(serv_obj as Database, "TEST_entry_db_mailbox_restore", "");
+                            m_exMgmtShell.NewRestoreRequest(serv_obj as Database, "TEST_entry_db_mailbox_restore", m_strRelocPattern);
                         }
                         else if (serv_obj.Type == EType.M_MAILBOX)
                         {
@@ -349,7 +360,7 @@ namespace ZalteTra
                         {
                             try
                             {
-                                m_exMgmtShell.RestoreImap(serv_obj as Email, "");
+                                m_exMgmtShell.RestoreImap(serv_obj as Email, m_strRelocPattern);
                                 Console.WriteLine("Email [{0}] has been successful restored", serv_obj.Name);
                             }
                             catch (RestoreOperationException rex)
@@ -485,6 +496,10 @@ namespace ZalteTra
             m_enType = eType;
         }
         public MailboxOperation(OperationType eType, string strMailbox) : base((Object)strMailbox) 
+        {
+            m_enType = eType;
+        }
+        public MailboxOperation(OperationType eType, string[] arrMailboxes) : base((Object[])arrMailboxes)
         {
             m_enType = eType;
         }

@@ -715,6 +715,63 @@ namespace ZalteTra
         }
 
         //
+        // Move Database Path
+        public void MoveDatabasePath(Database database, string strEdbFilePath, string strLogFolderPath)
+        {
+            Pipeline pipeLine = m_ExchangeRunSpace.CreatePipeline();
+
+            try
+            {
+                if (database == null) { throw new ArgumentNullException("database"); }
+
+                Command cmd = new Command("Move-DatabasePath");
+                cmd.Parameters.Add("Identity", database.Id);
+                cmd.Parameters.Add("EdbFilePath", strEdbFilePath);
+                cmd.Parameters.Add("LogFolderPath", strLogFolderPath);
+                cmd.Parameters.Add("Confirm", false);
+                pipeLine.Commands.Add(cmd);
+                TraceCommand(cmd);
+                pipeLine.Invoke();
+                ThrowExceptionIfOccurred(pipeLine);
+
+                database.EdbFilePath = strEdbFilePath;
+                database.LogFolderPath = strLogFolderPath;
+            }
+            catch (Exception e)
+            {
+                throw new Exception("ExchangeManagementShell::MoveDatabasePath: " + e.Message);
+            }
+        }
+
+        //
+        // Rename Mailbox Database
+        public void RenameMailboxDatabase(Database database, string strName)
+        {
+            Pipeline pipeLine = m_ExchangeRunSpace.CreatePipeline();
+
+            try
+            {
+                if (database == null) { throw new ArgumentNullException("database"); }
+                if (string.IsNullOrEmpty(strName)) { throw new ArgumentNullException("name"); }
+
+                Command cmd = new Command("Set-MailboxDatabase");
+                cmd.Parameters.Add("Identity", database.Id);
+                cmd.Parameters.Add("Name", strName);
+                cmd.Parameters.Add("Confirm", false);
+                pipeLine.Commands.Add(cmd);
+                TraceCommand(cmd);
+                pipeLine.Invoke();
+                ThrowExceptionIfOccurred(pipeLine);
+
+                database.Name = strName;
+            }
+            catch (Exception e)
+            {
+                throw new Exception("ExchangeManagementShell::RenameMailboxDatabase: " + e.Message);
+            }
+        }
+
+        //
         // Restore Mailbox
         public void RestoreMailbox(Mailbox mailbox, bool bValidateOnly = false)
         {
@@ -2740,7 +2797,7 @@ namespace ZalteTra
                             strParentPath = string.Empty;
                         }
 
-                        currentFolders.Add(new Folder(strName, strParentPath));
+                        currentFolders.Add(new Folder(strName, strParentPath, null));
                     }
                 }
                 while (nextLevelFolders.Count > 0);

@@ -1029,7 +1029,7 @@ namespace ZalteTra
         /**
             Sort items by path
         */
-        public IEnumerable<ItemBase> SortByPath(bool IsDsc)
+        public IEnumerable<ItemBase> SortByPath(bool IsDsc = false)
         {
             ItemBase[] items = this;
             Array.Sort(items, new CompareDefinition<ItemBase, string>(item => item != null ? item.Path : string.Empty, IsDsc));

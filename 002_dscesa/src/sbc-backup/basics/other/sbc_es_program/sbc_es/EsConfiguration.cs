@@ -3,16 +3,6 @@ using System.Security.Principal;
 
 namespace ZalteTra
 {
-    interface IEsConfiguration
-    {
-        string User { get;  set;}
-        string Domain { get;  set;}
-        string SAMAccount { get;  set;}
-        string Password { get;  set;}
-        string Url { get;  set; }
-        string WinRM { get; set; }
-    }
-
     class EsDefaultConfiguration : IEsConfiguration
     {
         public string User { get; set; }

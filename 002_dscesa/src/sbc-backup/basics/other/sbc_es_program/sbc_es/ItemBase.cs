@@ -197,10 +197,10 @@ namespace ZalteTra
             MemberInfo[] memInfo = (m_type.GetType()).GetMember(m_type.ToString());
             if (memInfo != null && memInfo.Length > 0)
             {
-                object[] attrs = memInfo[0].GetCustomAttributes(typeof(Description), false);
+                object[] attrs = memInfo[0].GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false);
                 if (attrs != null && attrs.Length > 0)
                 {
-                    return ((Description)attrs[0]).Text;
+                    return ((System.ComponentModel.DescriptionAttribute)attrs[0]).Description;
                 }
             }
 

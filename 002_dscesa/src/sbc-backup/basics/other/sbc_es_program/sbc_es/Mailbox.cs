@@ -72,8 +72,7 @@ namespace ZalteTra
             SbcEsTrace.WriteTrace("Prepare the user mailbox [{0}] to printing out its store.", m_strName);
 
             ItemCollection ic = GetItems(lSinceTime, lSnapTime);
-            ic = ic.SortByPath(false);
-            foreach (ItemBase _item in ic)
+            foreach (ItemBase _item in ic.SortByPath(false))
             {
                 string fPath = _item.Path;
 

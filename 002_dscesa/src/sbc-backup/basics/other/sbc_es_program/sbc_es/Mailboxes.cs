@@ -39,6 +39,11 @@ namespace ZalteTra
             m_strIdentity = strIdentity;
         }
 
+        public MailboxPermission(Type enType, string[] arrMailboxes) : base((Object[])arrMailboxes)
+        {
+            m_enType = enType;
+        }
+
         public  MailboxRights[] AccessRight
         {
             get { return m_arrAccessRights; }

@@ -9,10 +9,14 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 
 namespace ZalteTra
 {
-    class ExchangeServerManager
+    [ComVisible(true)]
+    [Guid("A3E5C7D9-1B2F-4E6A-8C0D-5F7B9E1A3C64")]
+    [ProgId("ZalteTra.Exchange")]
+    public class ExchangeServerManager : IExchange
     {
         const int ES_OK = 0;
         const int ES_ERROR = 1;
@@ -100,6 +104,33 @@ namespace ZalteTra
             }
         }
 
+
+        // IExchange Interface
+        public void GetExchange(out IExchangeServer pExServer, out _Exception pEx)
+        {
+            pExServer = null; pEx = null;
+            try
+            {
+                pExServer = ServerManager.GetServer();
+            }
+            catch (Exception ex)
+            {
+                pEx = new COMException("ExchangeServerManager::GetExchange: " + ex.Message);
+            }
+        }
+
+        public void GetConfiguration(out IEsConfiguration pEsConfiguration, out _Exception pEx)
+        {
+            pEsConfiguration = null; pEx = null;
+            try
+            {
+                pEsConfiguration = GetConfiguration(true);
+            }
+            catch (Exception ex)
+            {
+                pEx = new COMException("ExchangeServerManager::GetConfiguration: " + ex.Message);
+            }
+        }
 
         public static EwsCommandLine GetCommandLineObject()
         {
