@@ -314,7 +314,7 @@ namespace ZalteTra
                 
 				string strFolderName = AdaptWellKnownFolder13(folScr);                
 
-                if (fol.SubFolders.Contains(new Folder(strFolderName)))
+                if (fol.SubFolders.FindByName(strFolderName) != null)
                     parentFol = fol.SubFolders.FindByName(strFolderName) as Folder;
                 
                 subFoldView.Offset = 0;

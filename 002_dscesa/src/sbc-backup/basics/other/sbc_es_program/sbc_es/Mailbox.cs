@@ -175,7 +175,7 @@ namespace ZalteTra
         public override bool IsSameAs(ItemBase other)
         {
             Mailbox m = other as Mailbox;
-            return this.m_strName == m.m_strName &&
+            return m != null && this.m_strName == m.m_strName &&
                 this.m_strId == m.m_strId;
         }
     }
