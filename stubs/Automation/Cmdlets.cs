@@ -360,7 +360,28 @@ namespace System.Management.Automation
             }
             c.Org.StorageGroups.Add(g);
             c.Changed = true;
+            AddToDirectory(g.DistinguishedName, "msExchStorageGroup");
             c.Write(GroupObject(g));
+        }
+
+        // Exchange keeps its configuration in Active Directory: a new object goes into the data
+        // file of the Active Directory stand-in (directory.xml), in the domain that its name ends in.
+        static void AddToDirectory(string dn, string objectClass)
+        {
+            string file = Path.Combine(Organisation.DataDir, "directory.xml");
+            if (!File.Exists(file)) { return; }
+            var doc = new System.Xml.XmlDocument();
+            doc.Load(file);
+            foreach (System.Xml.XmlElement domain in doc.SelectNodes("/Directory/Domain"))
+            {
+                if (!dn.EndsWith("DC=" + domain.GetAttribute("Name").Replace(".", ",DC="), StringComparison.OrdinalIgnoreCase)) { continue; }
+                System.Xml.XmlElement entry = doc.CreateElement("Entry");
+                entry.SetAttribute("DistinguishedName", dn);
+                entry.SetAttribute("ObjectClass", objectClass);
+                domain.AppendChild(entry);
+                doc.Save(file);
+                return;
+            }
         }
 
         static void GetStorageGroup(Call c)
