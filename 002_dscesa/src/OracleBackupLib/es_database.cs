@@ -12,13 +12,6 @@ namespace ZalteTra
     [ProgId("ZalteTra.Database")]
     public class Database : ItemBase, IDatabase
     {
-        [DllImport("sbc.exe", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
-        [return: MarshalAs(UnmanagedType.LPStr)]
-        private static extern string GetDbPath();
-        [DllImport("sbc.exe", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
-        [return: MarshalAs(UnmanagedType.LPStr)]
-        private static extern string GetDbLogPath();
-
         // Constructors
         public Database(string strName)
         : base(EType.D_MAILBOX_DATABASE, strName)
@@ -176,17 +169,7 @@ namespace ZalteTra
             err = null;
             try
             {
-                string strEdbFilePath = m_strEdbFilePath;
-                string strLogFolderPath = m_strLogFolderPath;
-                if (!string.IsNullOrEmpty(GetDbPath()))
-                {
-                    strEdbFilePath = System.IO.Path.Combine(GetDbPath(), System.IO.Path.GetFileName(m_strEdbFilePath));
-                }
-                if (!string.IsNullOrEmpty(GetDbLogPath()))
-                {
-                    strLogFolderPath = GetDbLogPath();
-                }
-                ExchangeManagementShell.Create(true).MoveDatabasePath(this, strEdbFilePath, strLogFolderPath);
+                ExchangeManagementShell.Create(true).MoveDatabasePath(this);
                 return true;
             }
             catch(Exception e)

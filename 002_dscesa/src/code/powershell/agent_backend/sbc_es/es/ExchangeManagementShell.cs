@@ -715,14 +715,19 @@ namespace ZalteTra
         }
 
         //
-        // Move Database Path
-        public void MoveDatabasePath(Database database, string strEdbFilePath, string strLogFolderPath)
+        // Move Database Path to the client's database and log folders
+        public void MoveDatabasePath(Database database)
         {
             Pipeline pipeLine = m_ExchangeRunSpace.CreatePipeline();
 
             try
             {
                 if (database == null) { throw new ArgumentNullException("database"); }
+
+                string strEdbFilePath = database.EdbFilePath;
+                string strLogFolderPath = database.LogFolderPath;
+                if (!string.IsNullOrEmpty(GetDbPath())) { strEdbFilePath = Path.Combine(GetDbPath(), Path.GetFileName(database.EdbFilePath)); }
+                if (!string.IsNullOrEmpty(GetDbLogPath())) { strLogFolderPath = GetDbLogPath(); }
 
                 Command cmd = new Command("Move-DatabasePath");
                 cmd.Parameters.Add("Identity", database.Id);
