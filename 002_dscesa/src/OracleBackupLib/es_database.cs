@@ -232,9 +232,13 @@ namespace ZalteTra
                 {
                     File.Delete(m_strEdbFilePath);
                 }
-                foreach (string file in Directory.GetFiles(m_strLogFolderPath))
+                // Exchange 2007 keeps the logs in the storage group's folder
+                if (!string.IsNullOrEmpty(m_strLogFolderPath))
                 {
-                    File.Delete(file);
+                    foreach (string file in Directory.GetFiles(m_strLogFolderPath))
+                    {
+                        File.Delete(file);
+                    }
                 }
             }
             catch(Exception e)

@@ -48,7 +48,7 @@ namespace ZalteTra
         }
 
         // Implemention Details
-        private ItemCollection m_databases = null;
+        private ItemCollection m_databases = new ItemCollection();
         protected string m_strLogFolderPath = null;      // not relate to IHM
         protected bool m_bRecovery = false;              // not relate to IHM
         protected bool m_bCircularLogging = false;       // not relate to IHM

@@ -125,7 +125,7 @@ namespace ZalteTra
 			    
                 iEWSTimeout = m_service.Timeout;
                 if (m_bIsChangedTimeOut == false)
-                    TimeOut = new int[] { iEWSTimeout, iDefaultTimeOut, IniFileManager.GetTimeout() }.Max();
+                    TimeOut = new int[] { iEWSTimeout, iDefaultTimeOut, IniFileManager.GetTimeout() }.Max() / 1000;
 
                 SbcEsTrace.WriteTrace("ExchangeWebService::Initialize: Time out of the EWS [{0}]", m_service.Timeout);
 				TimeZoneInfo tm = m_service.TimeZone;

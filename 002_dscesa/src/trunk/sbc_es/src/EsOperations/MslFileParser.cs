@@ -44,6 +44,9 @@ namespace ZalteTra
             Mailbox lastMailbox = null;
             try
             {
+                if (m_comLastEx != null)
+                    throw m_comLastEx;
+
                 foreach (string itemString in m_mslFileContent.ToString().Split(new char[] { '\n', '\r', '\0' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     Regex regxp = new Regex(@"^""IMAP:(?<item>[^""]*)""[ ]*(?<type>m|M|Mn|U|f|d|Db)(?<date>[ ]+\d{2,4}-\d{2}-\d{2}[ ]*\d{2}:\d{2}:\d{2})+", RegexOptions.Singleline);
