@@ -13,6 +13,7 @@ namespace ZalteTra.Tests
             File.WriteAllText(msl, "this is no msl line\n");
             var parser = new MslFileParser(msl);
             var e = Assert.Throws<Exception>(() => parser.Parse());
+            File.Delete(msl);
             Assert.Contains("Failed to match string from msl file", e.Message);
         }
     }

@@ -36,11 +36,15 @@ namespace ZalteTra.Tests
   <Database Name='Archive' Status='Offline' />
 </Instance></SqlServer>";
 
+        static string s_last;
+
         // Makes the folder, writes sqlserver.xml and sbc.ini there and points ZALTETRA_DATA at it.
         public static string Create()
         {
             string dir = Path.Combine(Path.GetTempPath(), "sqlmgr-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
+            if (s_last != null) Directory.Delete(s_last, true);   // one test's folder at a time
+            s_last = dir;
             File.WriteAllText(Path.Combine(dir, "sqlserver.xml"),
                 Instance.Replace("@MACHINE@", Environment.MachineName).Replace("@DIR@", dir));
             Sbc(dir, 2);
@@ -80,7 +84,8 @@ namespace ZalteTra.Tests
                 try { action(); }
                 finally { dup2(saved, fd); close(saved); }
             }
-            return File.ReadAllText(file);
+            try { return File.ReadAllText(file); }
+            finally { File.Delete(file); }
         }
     }
 }
