@@ -18,8 +18,8 @@ gv_rw_work=$data/work
 INI
 cat > "$data/sbc.ini" <<INI
 [SBC]
-DbPath=
-DbLogPath=
+DbPath=$data/restore/db
+DbLogPath=$data/restore/log
 Granularity=2
 VerifyOption=0
 INI
