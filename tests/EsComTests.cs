@@ -115,11 +115,19 @@ namespace ZalteTra.Tests
                 Assert.Null(e);
                 var rdb = (Es.IDatabase)item;
                 Assert.Equal((true, sb.Data("db/RDB02.edb"), sb.Data("logs")), (rdb.Recovery, rdb.EdbFilePath, rdb.LogFolderPath));
-                ExDatabase Stored() => sb.Reload().Databases.SingleOrDefault(d => d.Name == "RDB02");
+                ExDatabase Stored() => sb.Reload().Databases.SingleOrDefault(d => d.Guid.ToString() == ((Es.IItem)rdb).Id);
                 Assert.Equal((M, true, false, false), (Stored().Server, Stored().Recovery, Stored().Mounted, Stored().AllowFileRestore));
                 Assert.True(rdb.SetOverwrite(out e) && Stored().AllowFileRestore);
                 Assert.True(rdb.Mount(out e) && rdb.Mounted && Stored().Mounted);
                 Assert.True(rdb.Dismount(out e) && !rdb.Mounted && !Stored().Mounted);
+                // Move takes the files to the client's folders, Rename gives the original database's name
+                File.WriteAllText(sb.Data("sbc.ini"), $"[SBC]\nDbPath={sb.Data("moved")}\nDbLogPath={sb.Data("moved")}\n");
+                Directory.CreateDirectory(sb.Data("moved"));
+                Assert.True(rdb.Move(out e));
+                Assert.Equal((sb.Data("moved/RDB02.edb"), sb.Data("moved")), (Stored().EdbFilePath, Stored().LogFolderPath));
+                rdb.OriginalDatabase = "MDB09";
+                Assert.True(rdb.Rename(out e));
+                Assert.Equal(("MDB09", "MDB09"), (((Es.IItem)rdb).Name, Stored().Name));
                 Assert.True(rdb.Delete(out e));
                 Assert.Null(Stored());
                 File.WriteAllText(rdb.EdbFilePath, "restored");
