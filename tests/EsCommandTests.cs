@@ -186,20 +186,23 @@ namespace ZalteTra.Tests
                 string msl = sb.Data("restore.msl"), alice = $"mailbox/{M}/MDB01/{sb.AdGuid("alice")}=alice/Top of Information Store/Inbox";
                 File.WriteAllText(msl, $"\"IMAP:mailbox/{M}/MDB01/{sb.AdGuid("bob")}=bob\" U 2024-03-10 10:00:00 2024-03-10 10:00:00\n" +
                     $"\"IMAP:{alice}/Quarterly+report+Q4\" M 2024-01-15 11:20:30 2024-01-15 11:20:30\n" +
-                    $"\"IMAP:{alice}/Projects/Contract draft\" M 2024-02-21 16:45:10 2024-02-21 16:45:10\n");
+                    $"\"IMAP:{alice}/Projects/Contract draft\" M 2024-02-21 16:45:10 2024-02-21 16:45:10\n" +
+                    $"\"IMAP:{alice}/Archive 2023\" m 2024-03-10 10:00:00 2024-03-10 10:00:00\n");
                 var r = sb.Run("-restore -mslFile:" + msl);
                 Assert.Equal((0, ""), (r.Code, r.Err));
                 string invoke = $"Invoke the PS> Restore-Mailbox for mailbox '{sb.AdGuid("alice")}'. IncludeFolder: ";
                 Assert.Equal(Lines($"Invoke the PS> Restore-Mailbox for entry user mailbox '{sb.AdGuid("bob")}' ", $"Mailbox [{sb.AdGuid("bob")}] has been successful restored",
                     invoke + "[\\Inbox] -> TargetFolder: []", "Email [Quarterly report Q4] has been successful restored",
                     invoke + "[\\Inbox\\Projects] -> TargetFolder: []", "Email [Contract draft] has been successful restored",
-                    "Restore MS Exchange [3] items is successful."), r.Out);
+                    invoke + "[\\Inbox\\Archive 2023] -> TargetFolder: []", "Email [Archive 2023] has been successful restored",
+                    "Restore MS Exchange [4] items is successful."), r.Out);
                 sb.Reload();
                 Assert.True(sb.Org.Databases.Single(d => d.Name == "RDB01").Mounted);
-                Assert.Equal(new[] { "Contract draft", "Meeting notes", "Project kickoff", "Quarterly report Q4", "Team meeting", "Welcome to ZalteTra" },
+                Assert.Equal(new[] { "Contract draft", "Meeting notes", "Old report", "Project kickoff", "Quarterly report Q4", "Team meeting", "Welcome to ZalteTra" },
                     Subjects(sb.Folder("alice"))); // not the Old newsletter
                 Assert.Contains(sb.Folder("alice", "Inbox").Items, i => i.Subject == "Quarterly report Q4");
                 Assert.Equal(new[] { "Contract draft", "Project kickoff" }, Subjects(sb.Folder("alice", "Inbox", "Projects")));
+                Assert.Equal(new[] { "Old report" }, Subjects(sb.Folder("alice", "Inbox", "Archive 2023")));
                 Assert.Equal(new[] { "Deleted by mistake", "Invoice March" }, Subjects(sb.Folder("bob")));
 
                 File.WriteAllText(msl, $"\"IMAP:users/{M}/MDB01\" Db 2024-03-10 10:00:00 2024-03-10 10:00:00\n");

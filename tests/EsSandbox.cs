@@ -217,7 +217,8 @@ namespace ZalteTra.Tests
                 Mailbox(4, "dave", "Dave Dorn", "MDB03", Root(F("Inbox", Item("d1", "Hi Dave", "2024-03-01 12:00:00")))),
                 Mailbox(5, "sesam", "sesam", "MDB02", Root(F("Inbox"))) });
             rdb.Contents.Add(Copy(alice, Root(F("Inbox", welcome, notes, Item("a5", "Quarterly report Q4", "2024-01-15 11:20:30"),
-                Item("a6", "Old newsletter", "2023-12-01 07:00:00"), F("Projects", kickoff, Item("a7", "Contract draft", "2024-02-21 16:45:10"))))));
+                Item("a6", "Old newsletter", "2023-12-01 07:00:00"), F("Projects", kickoff, Item("a7", "Contract draft", "2024-02-21 16:45:10")),
+                F("Archive 2023", Item("a8", "Old report", "2023-12-18 17:30:00"))))));
             rdb.Contents.Add(Copy(bob, Root(F("Inbox", invoice, Item("b2", "Deleted by mistake", "2024-02-02 09:41:17")))));
 
             org.RestoreRequests.Add(new ExRestoreRequest { RequestGuid = Guid.NewGuid(), Name = "ZalteTra_20240115103000000", BatchName = "ZalteTra",

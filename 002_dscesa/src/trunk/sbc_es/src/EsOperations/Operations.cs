@@ -356,11 +356,11 @@ namespace ZalteTra
                                 continue;
                             }
                         }
-                        else if (serv_obj.Type == EType.E_MAIL)
+                        else if (serv_obj.Type == EType.E_MAIL || serv_obj.Type == EType.E_FOLDER)
                         {
                             try
                             {
-                                m_exMgmtShell.RestoreImap(serv_obj as Email, m_strRelocPattern);
+                                m_exMgmtShell.RestoreImap(serv_obj, m_strRelocPattern);
                                 Console.WriteLine("Email [{0}] has been successful restored", serv_obj.Name);
                             }
                             catch (RestoreOperationException rex)
