@@ -110,6 +110,9 @@ namespace ZalteTra.Tests
                 dbs.FindByName("RDB01", out Es.IItem item);
                 var rdb01 = (Es.IDatabase)item;
                 Assert.Equal((true, false, "MDB01"), (rdb01.Recovery, rdb01.Mounted, rdb01.OriginalDatabase));
+                dbs.FindByName("MDB02", out item);
+                dbs.FindByName("MDB01", out Es.IItem mdb01Item);
+                Assert.Equal((true, false), (((Es.IDatabase)item).Replica, ((Es.IDatabase)mdb01Item).Replica)); // the healthy copy, as -browse replicas
 
                 server.NewDatabase("RDB02", true, out item, out e);
                 Assert.Null(e);
@@ -143,9 +146,12 @@ namespace ZalteTra.Tests
                 mdb01.GetMailboxes(out Es.IItemCollection mailboxes, out e);
                 Assert.Equal($"{sb.AdGuid("alice")} {sb.AdGuid("bob")}", Names(mailboxes));
                 int processed = 0, unprocessed = 0;
-                string printed = SqlmgrData.Capture(1, () => mdb01.Print(new DateTime(2024, 2, 1, 0, 0, 0, DateTimeKind.Utc).ToFileTimeUtc(),
+                string Print() => SqlmgrData.Capture(1, () => mdb01.Print(new DateTime(2024, 2, 1, 0, 0, 0, DateTimeKind.Utc).ToFileTimeUtc(),
                     DateTime.UtcNow.ToFileTimeUtc(), "bob@zaltetra.local", out processed, out unprocessed, out e));
+                string printed = Print();
                 Assert.Null(e);
+                Assert.Equal((1, 0), (processed, unprocessed));
+                Assert.Equal(printed, Print()); // a second call lists the items again
                 Assert.Equal((1, 0), (processed, unprocessed));
                 string top = "Top of Information Store";
                 Assert.Equal($"Processing folder <{top}>\nProcessing folder <{top}/Calendar>\n" +

@@ -280,6 +280,7 @@ namespace ZalteTra
                     }
                     try
                     {
+                        mailbox.Refresh();
                         mailbox.Print(lSinceTime, lSnapTime);
                         iProcessed++;
                     }

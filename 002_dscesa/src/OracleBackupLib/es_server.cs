@@ -151,6 +151,21 @@ namespace ZalteTra
         {
         }
 
+        // The databases with this server's copy status, as -browse replicas reads it
+        public override ItemCollection GetDatabases()
+        {
+            ItemCollection databases = base.GetDatabases();
+            foreach (Database status in ExchangeManagementShell.Create(true).GetMailboxDatabaseStatus(false))
+            {
+                Database database = databases.FindByName(status.Name) as Database;
+                if (database != null && status.Path.Equals(Name + "/" + status.Name, StringComparison.OrdinalIgnoreCase))
+                {
+                    database.Healthy = status.Healthy;
+                }
+            }
+            return databases;
+        }
+
         public void GetDatabases(out IItemCollection items, out System.Runtime.InteropServices._Exception pEx)
         {
             items = null; pEx = null;
