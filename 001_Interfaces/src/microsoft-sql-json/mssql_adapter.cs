@@ -188,7 +188,7 @@ namespace ZalteTra
 			string strQuery = string.Format(Properties.Resources.RESTORE_DOC_SQL, m_strOriginal);
 			strQuery = string.Format("IF OBJECT_ID(N'proc_RestoreDoc') IS NULL EXEC('CREATE PROCEDURE dbo.proc_RestoreDoc(@DocId uniqueidentifier) AS BEGIN {0} END')", strQuery);
 			
-			SQLQuery.GetObject().Catalog = m_strOriginal;
+			SQLQuery.GetObject().Catalog = m_database.Name;
 			SQLQuery.GetObject().Execute(strQuery, false);
 			
 			SQLProcudureParams pars = new SQLProcudureParams();
