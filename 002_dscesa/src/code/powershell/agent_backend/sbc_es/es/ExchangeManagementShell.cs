@@ -718,8 +718,6 @@ namespace ZalteTra
         // Move Database Path to the client's database and log folders
         public void MoveDatabasePath(Database database)
         {
-            Pipeline pipeLine = m_ExchangeRunSpace.CreatePipeline();
-
             try
             {
                 if (database == null) { throw new ArgumentNullException("database"); }
@@ -734,10 +732,7 @@ namespace ZalteTra
                 cmd.Parameters.Add("EdbFilePath", strEdbFilePath);
                 cmd.Parameters.Add("LogFolderPath", strLogFolderPath);
                 cmd.Parameters.Add("Confirm", false);
-                pipeLine.Commands.Add(cmd);
-                TraceCommand(cmd);
-                pipeLine.Invoke();
-                ThrowExceptionIfOccurred(pipeLine);
+                ExecuteCommand(cmd);
 
                 database.EdbFilePath = strEdbFilePath;
                 database.LogFolderPath = strLogFolderPath;
@@ -752,8 +747,6 @@ namespace ZalteTra
         // Rename Mailbox Database
         public void RenameMailboxDatabase(Database database, string strName)
         {
-            Pipeline pipeLine = m_ExchangeRunSpace.CreatePipeline();
-
             try
             {
                 if (database == null) { throw new ArgumentNullException("database"); }
@@ -763,10 +756,7 @@ namespace ZalteTra
                 cmd.Parameters.Add("Identity", database.Id);
                 cmd.Parameters.Add("Name", strName);
                 cmd.Parameters.Add("Confirm", false);
-                pipeLine.Commands.Add(cmd);
-                TraceCommand(cmd);
-                pipeLine.Invoke();
-                ThrowExceptionIfOccurred(pipeLine);
+                ExecuteCommand(cmd);
 
                 database.Name = strName;
             }
