@@ -12,14 +12,18 @@ namespace ZalteTra.Tests
     [Collection("sqlmgr")]
     public class SqlmgrJobTests
     {
-        static (string Out, string Err) SqlMain(string dir, params string[] args)
+        static (string Out, string Err) SqlMain(string dir, params string[] args) => SqlMain(dir, AppDomain.CurrentDomain.BaseDirectory, null, args);
+
+        // sqlmgr.exe started in the folder program, with Windows' folder %systemroot% (else unset)
+        static (string Out, string Err) SqlMain(string dir, string program, string systemRoot, params string[] args)
         {
             var psi = new ProcessStartInfo("mono", "sqlmgr.exe " + string.Join(" ", args))
             {
-                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                WorkingDirectory = program,
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
             };
             psi.EnvironmentVariables["ZALTETRA_DATA"] = dir;
+            if (systemRoot != null) psi.EnvironmentVariables["systemroot"] = systemRoot;
             using (Process p = Process.Start(psi))
             {
                 string err = p.StandardError.ReadToEndAsync().Result, output = p.StandardOutput.ReadToEnd();
@@ -41,6 +45,15 @@ namespace ZalteTra.Tests
             string err = SqlMain(dir, "NOSUCH").Err;
             Assert.StartsWith("WARNING: ", err);
             Assert.Contains("Failed to connect to server NOSUCH.", err);
+
+            // SMO not in the assembly cache (no gac folder beside the program): found in Windows' GAC folder
+            string program = Path.Combine(dir, "program"), gac = Path.Combine(dir, "win\\assembly", "GAC_MSIL", "Microsoft.SqlServer.Smo", "1.0.0.0__");
+            Directory.CreateDirectory(program);
+            Directory.CreateDirectory(gac);
+            foreach (string file in new[] { "sqlmgr.exe", "libvss.so", "libsbc.exe.so", "libkernel32.so", "libfusion.so" })
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(program, file));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gac", "Microsoft.SqlServer.Smo.dll"), Path.Combine(gac, "Microsoft.SqlServer.Smo.dll"));
+            Assert.Equal(local, SqlMain(dir, program, Path.Combine(dir, "win")));
         }
 
         [Fact]
@@ -58,6 +71,7 @@ namespace ZalteTra.Tests
             sales.GetLdfFiles(out SQLFileCollection ldf, out e);
             Assert.Equal(new[] { "Sales_log " + dir + "/logs/Sales_log.ldf" }, ldf.Select(f => f.LogicalName + " " + f.FilePath));
             Assert.True(dbs[0].IsSPContent(out e));
+            Assert.Equal(2, new Server(Environment.MachineName).Databases["WSS_Content"].Tables.Cast<Table>().Count());
             Assert.False(sales.IsSPContent(out e));
         }
 

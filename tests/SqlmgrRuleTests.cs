@@ -48,10 +48,10 @@ namespace ZalteTra.Tests
             SQLServer server = SqlmgrData.Connect();
             SQLDatabase rdb = SqlmgrData.Database(server, "RDB_WSS_Content");
             rdb.OriginalDB = "WSS_Content";
-            string Parse(string item)
+            string Parse(string item, string times = " 2013-11-20 10:15:00 2013-11-21 08:00:00")
             {
                 string msl = Path.Combine(dir, "items.msl");
-                File.WriteAllText(msl, "\"IMAP:" + item + "\" f 2013-11-20 10:15:00 2013-11-21 08:00:00 0 1\n");
+                File.WriteAllText(msl, "\"IMAP:" + item + "\" f" + times + " 0 1\n");
                 try { new MslFileParser(msl).Parse(); }
                 catch (Exception e) { return e.Message; }
                 return string.Join(" ", rdb.Documents.Select(d => d.Id));
@@ -60,6 +60,11 @@ namespace ZalteTra.Tests
             Assert.Equal("3f2504e0-4f89-11d3-9a0c-0305e82c3301", Parse("/WSS_Content/sites/team/a.docx=3f2504e0-4f89-11d3-9a0c-0305e82c3301"));
             Assert.Equal("3f2504e0-4f89-11d3-9a0c-0305e82c3301 7c9e6679-7425-40de-944b-e07fc1f90ae7",
                 Parse("/SharePoint/WSS_Content/Shared Documents/b.docx=7c9e6679-7425-40de-944b-e07fc1f90ae7"));
+            // a line with one time, a folder without document id
+            Assert.Equal("3f2504e0-4f89-11d3-9a0c-0305e82c3301 7c9e6679-7425-40de-944b-e07fc1f90ae7 d4a1c2b3-0f1e-4d2c-8b3a-5e6f7a8b9c0d",
+                Parse("/WSS_Content/sites/team/c.docx=d4a1c2b3-0f1e-4d2c-8b3a-5e6f7a8b9c0d", " 2013-11-20 10:15:00"));
+            Assert.Equal("3f2504e0-4f89-11d3-9a0c-0305e82c3301 7c9e6679-7425-40de-944b-e07fc1f90ae7 d4a1c2b3-0f1e-4d2c-8b3a-5e6f7a8b9c0d",
+                Parse("/WSS_Content/sites/team/Shared Documents"));
             Assert.Equal("MslFileParser::Parse(): Invalid msl file format set for MS SharePoint Server 2007/2010",
                 Parse("/WSS_Content/a.docx=3f2504e0-4f89-11d3-9a0c-0305e82c3301"));
             Assert.StartsWith("MslFileParser::Parse(): Failed to find the original content database gotten from msl",

@@ -23,7 +23,11 @@ namespace ZalteTra
                 _bLoginSecure = (bool)pi.GetValue(_instance, null);
                 return _bLoginSecure;
             }
-            set { _bLoginSecure = value; }
+            set
+            {
+                _bLoginSecure = value;
+                _instance.GetType().GetProperty("LoginSecure").SetValue(_instance, value, null);
+            }
         }
 
         public void Connect()
@@ -174,8 +178,12 @@ namespace ZalteTra
         }
     }
 
-    public class Table
+    public class Table : NamedSmoObject
     {
+        public Table(Object instance)
+            : base(instance)
+        {
+        }
     }
 
     public sealed class TableCollection : SmoCollectionBase<Table>

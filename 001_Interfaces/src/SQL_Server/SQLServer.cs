@@ -186,6 +186,7 @@ namespace ZalteTra
                     pSQLDb.Name,
                     hr
                 );
+                e = ex;
             }
         }
 

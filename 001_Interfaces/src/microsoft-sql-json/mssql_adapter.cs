@@ -186,7 +186,7 @@ namespace ZalteTra
 			if (string.IsNullOrEmpty(m_strOriginal))
 				throw new ArgumentException("Original DB is null-referenced or empty", "m_strOriginal");
 			string strQuery = string.Format(Properties.Resources.RESTORE_DOC_SQL, m_strOriginal);
-			strQuery = string.Format("IF OBJECT_ID(N'proc_RestoreDoc') IS NULL EXEC('CREATE PROCEDURE dbo.proc_RestoreDoc(@DocId uniqueidentifier) AS BEGIN {0} END')", strQuery);
+			strQuery = string.Format("IF OBJECT_ID(N'proc_RestoreDoc') IS NOT NULL DROP PROCEDURE dbo.proc_RestoreDoc; EXEC('CREATE PROCEDURE dbo.proc_RestoreDoc(@DocId uniqueidentifier) AS BEGIN {0} END')", strQuery);
 			
 			SQLQuery.GetObject().Catalog = m_database.Name;
 			SQLQuery.GetObject().Execute(strQuery, false);
@@ -255,11 +255,11 @@ namespace ZalteTra
 			query.Execute<SPSQLItem>(strSQL, pDocumentItems, typeof(SPSQLItem));
 			pDocumentItems.Sort();
 			
-			Uri rootWeb = new Uri(strWebAppUrl);
+			Uri rootWeb = strWebAppUrl == string.Empty ? null : new Uri(strWebAppUrl);
 			foreach (SPSQLItem item in pDocumentItems)
 			{
 				string strFullUrl = string.Format("{0}/{1}={2}",item.DirName, item.LeafName, item.Id.ToString());
-				Uri uriDocumentUrl = new Uri(rootWeb, strFullUrl);
+				Uri uriDocumentUrl = rootWeb == null ? new Uri(strFullUrl, UriKind.Relative) : new Uri(rootWeb, strFullUrl);
 				SqlTrace.WriteInfo("Processing document <{0}>", uriDocumentUrl.ToString());
 			}
 		}
@@ -591,10 +591,12 @@ namespace ZalteTra
 		/// </returns>
 		public static Assembly LoadMicrosoftSqlServerSMOAssebly ()
 		{
-			Assembly assembly = Assembly.LoadFrom(GetAssemblyPath("Microsoft.SqlServer.Smo"));
-			bool isSuccessful = true;
+			string strPath = GetAssemblyPath("Microsoft.SqlServer.Smo");
+			Assembly assembly = strPath == null ? null : Assembly.LoadFrom(strPath);
+			bool isSuccessful = assembly != null;
 			try {
-				assembly.GetTypes();
+				if (isSuccessful)
+					assembly.GetTypes();
 			}
 			catch (ReflectionTypeLoadException ex) {
 				SqlTrace.WriteTrace(ex.Message);
@@ -928,7 +930,7 @@ namespace ZalteTra
 						}
             
 						/*! date minus date values */
-						if (match.Groups["date"] != null)
+						if (match.Groups["date"].Captures.Count > 1)
 						{
 							match.Groups["date"].Captures[0].ToString().Trim();
 							match.Groups["date"].Captures[1].ToString().Trim();
@@ -976,7 +978,8 @@ namespace ZalteTra
                             }
 							if (sqlDB.Documents == null)
 								sqlDB.Documents = new SPDocumentCollection();
-						    sqlDB.Documents.Add(new SPDocument(new Guid(strOffset)));
+						    if (strOffset != string.Empty)
+						        sqlDB.Documents.Add(new SPDocument(new Guid(strOffset)));
 							continue;
 						}
 						throw new Exception("Not found the MS SQL Server on the system");
