@@ -90,6 +90,12 @@ static class Program
         if (db == null)
         {
             Console.WriteLine("no database {0}", dbName);
+            if (newGroup != null)
+            {
+                Call("Delete (storage group)", newGroup.Delete(out e), e);
+                newGroup.DeleteFiles(out e);
+                Report("DeleteFiles (storage group)", e);
+            }
             return 2;
         }
 
