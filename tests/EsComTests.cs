@@ -173,10 +173,12 @@ namespace ZalteTra.Tests
             using (var sb = new EsSandbox(2007))
             {
                 // Exchange 2007's information store in the directory: NewStorageGroup adds to its access list
+                sb.Org.Servers.Reverse(); // the local server listed first
                 sb.DirectoryXml = sb.DirectoryXml.Replace("</Domain>",
-                    $"<Entry DistinguishedName='CN=InformationStore,{sb.Org.Servers[1].DistinguishedName}' ObjectClass='msExchInformationStore' /></Domain>");
+                    $"<Entry DistinguishedName='CN=InformationStore,{sb.Org.Servers[0].DistinguishedName}' ObjectClass='msExchInformationStore' /></Domain>");
                 sb.Save();
                 Es.IExchangeServer server = Server(sb);
+                Assert.Equal(sb.Org.Servers[0].Guid.ToString(), ((Es.IItem)server).Id);
                 server.GetVersion(out int version);
                 Assert.Equal(8, version);
                 Assert.False(server is Es.IExchangeServer10);
@@ -231,7 +233,8 @@ namespace ZalteTra.Tests
                 string guid = sb.AdGuid("alice").ToString();
                 Assert.Equal((guid, Es.EType.M_MAILBOX, $"{M}/MDB01/{guid}", $"{M}/MDB01/{guid}\\{guid}"), (alice.Name, alice.Type, alice.Path, alice.FullPath));
 
-                // a mailbox's items: folders, and e-mails that are IImapItems
+                // a mailbox's items (also after a print): folders, and e-mails that are IImapItems
+                SqlmgrData.Capture(1, () => ((Es.Mailbox)alice).Print());
                 Es.IItemCollection items = ((Es.Mailbox)alice).GetItems();
                 items.FindByName("projects", out Es.IItem projects);
                 Assert.Equal((Es.EType.E_FOLDER, "Top of Information Store/Inbox/Projects"), (projects.Type, projects.Path));
@@ -242,6 +245,9 @@ namespace ZalteTra.Tests
                 Assert.Equal((time, null, time, null), (imap.get_Created(out e), e, imap.get_Received(out _Exception e2), e2));
                 Assert.Equal(0, ((Es.IImapItem)new Es.Email()).get_Received(out e)); // no time to give
                 Assert.IsType<ArgumentOutOfRangeException>(e);
+                // changed by its received time when its creation time is unknown; a mailbox that cannot be read counts as changed
+                Assert.True(new Es.Email("Late", DateTime.MinValue, DateTime.UtcNow, "", null).IsChanged(time));
+                Assert.True(new Es.Mailbox("nobody@zaltetra.local").IsChanged(time));
 
                 // the trace goes to the client's log only while set
                 var trace = new Es.SbcEsTrace();
@@ -255,7 +261,7 @@ namespace ZalteTra.Tests
                 try
                 {
                     foreach (var (uncoding, name) in new[] { (Es.StringUncoding.UTF32, "utf-32"), (Es.StringUncoding.UTF16, "utf-16"),
-                                                             (Es.StringUncoding.ANSI, "us-ascii"), (Es.StringUncoding.Unknown, "us-ascii"), (Es.StringUncoding.UTF8, "utf-8") })
+                                                             (Es.StringUncoding.ANSI, Encoding.Default.WebName), (Es.StringUncoding.Unknown, Encoding.Default.WebName), (Es.StringUncoding.UTF8, "utf-8") })
                     {
                         trace.SetEncoding(uncoding, out e);
                         Assert.Equal((name, null), (Console.OutputEncoding.WebName, e));

@@ -76,6 +76,15 @@ namespace ZalteTra.Tests
                 r = sb.Run("-browse nobody@zaltetra.local");
                 Assert.Equal(1, r.Code);
                 Assert.Contains("ErrorNonExistentMailbox", r.Err);
+
+                // a subfolder named like a folder elsewhere holds its own items
+                sb.Reload();
+                sb.Folder("carol", "Sent Items").Folders.Add(new StoreFolder { Name = "Inbox", Items = { new StoreItem { Id = "c3", Kind = "Email", Subject = "Nested",
+                    ItemClass = "IPM.Note", Created = new DateTime(2024, 1, 23, 9, 0, 0), Received = new DateTime(2024, 1, 23, 9, 0, 0) } } });
+                sb.Save();
+                string carol = "carol@zaltetra.local/Top of Information Store";
+                Assert.Contains(Lines($"folder <{carol}/Sent+Items/Inbox>", Mail(carol + "/Sent+Items/Inbox", "Nested", "2024-01-23 09:00:00")),
+                    sb.Run("-browse carol@zaltetra.local").Out);
             }
         }
 
@@ -103,6 +112,10 @@ namespace ZalteTra.Tests
                 Assert.Equal(Lines(Removed(alice), Removed(carol), Removed(dave)), sb.Run("-permission:remove all").Out);
                 Assert.Empty(Holders());
                 Assert.Equal(Lines("alice", bob), File.ReadAllText(file));
+                // a name within a remembered one is a mailbox of its own
+                sb.Reload().Mailboxes.Single(m => m.SamAccountName == "dave").SamAccountName = "ali";
+                sb.Save();
+                Assert.Equal(Lines(Added("ali")), sb.Run("-permission:add ali").Out);
             }
         }
 
@@ -148,7 +161,7 @@ namespace ZalteTra.Tests
                 Assert.Equal((1, "ExchangeServerManager::Main: MailboxRestore::Check() The Windows feature [RPC over HTTP proxy] is not installed. Please install it and try again\n"),
                     (r.Code, r.Err));
                 r = sb.Run("-check everything");
-                Assert.Equal((0, ""), (r.Code, r.Err));
+                Assert.Equal((1, ""), (r.Code, r.Err));
                 Assert.StartsWith("Usage:", r.Out);
             }
         }

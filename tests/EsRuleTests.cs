@@ -2,8 +2,10 @@ extern alias sbces;
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Security;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Security.Cryptography.X509Certificates;
 using Xunit;
 using Es = sbces::ZalteTra;
 
@@ -59,7 +61,8 @@ namespace ZalteTra.Tests
 
         static string Error(Es.ExchangeServer server, params string[] lines) => Assert.ThrowsAny<Exception>(() => Msl(server, lines)).Message;
 
-        const string T = " 2024-01-15 11:20:30 2024-01-16 08:00:00", Alice = "00000000-0000-0000-0000-000000000001", Bob = "00000000-0000-0000-0000-000000000002";
+        const string T = " 2024-01-15 11:20:30 2024-01-16 08:00:00", Alice = "00000000-0000-0000-0000-000000000001", Bob = "00000000-0000-0000-0000-000000000002",
+            Carol = "00000000-0000-0000-0000-000000000003", Dave = "00000000-0000-0000-0000-000000000004";
         static readonly Es.ExchangeServer Ex2010 = new Es.ExchangeServer10("EX01", "zaltetra.local", Es.ExchangeServer.Version.Exchange2010),
             Ex2007 = new Es.ExchangeServer07("EX01", "zaltetra.local");
 
@@ -72,10 +75,14 @@ namespace ZalteTra.Tests
                 $"\"IMAP:mailbox/EX01/MDB01/{Bob}=bob/Top of Information Store/Inbox/Invoice\" M" + T,   // within bob's whole mailbox
                 $"\"IMAP:mailbox/EX01/MDB01/{Alice}=alice/Top of Information Store/Inbox/Projects\" m" + T,
                 $"\"IMAP:mailbox/EX01/MDB01/{Alice}=alice/Top of Information Store/Inbox/Quarterly+report+Q4\" M" + T,
-                $"\"IMAP:mailbox/EX01/MDB01/{Alice}=alice/Top of Information Store/Inbox/Quarterly+report+Q4\" M" + T);
+                $"\"IMAP:mailbox/EX01/MDB01/{Alice}=alice/Top of Information Store/Inbox/Quarterly+report+Q4\" M" + T,
+                $"\"IMAP:mailbox/EX01/MDB02/{Carol}=carol\" U 2024-01-15 11:20:30",    // one time
+                $"\"IMAP:mailbox/EX01/MDB02/{Dave}=dave/Top of Information Store/Inbox/Hi+Dave\" M 2024-01-22  10:10:10 2024-01-2210:10:11");
             Assert.Equal(new[] { "D_MAILBOX_DATABASE MDB01  MDB01  ", $"M_MAILBOX {Bob} bob mailbox\\EX01\\MDB01  ",
                 $"E_FOLDER Projects  mailbox\\EX01\\MDB01\\{Alice}\\Top of Information Store\\Inbox  ",
-                $"E_MAIL Quarterly report Q4 08000020240116 mailbox\\EX01\\MDB01\\{Alice}\\Top of Information Store\\Inbox 2024-01-15T11:20:30 2024-01-16T08:00:00" },
+                $"E_MAIL Quarterly report Q4 08000020240116 mailbox\\EX01\\MDB01\\{Alice}\\Top of Information Store\\Inbox 2024-01-15T11:20:30 2024-01-16T08:00:00",
+                $"M_MAILBOX {Carol} carol mailbox\\EX01\\MDB02  ",
+                $"E_MAIL Hi Dave 10101120240122 mailbox\\EX01\\MDB02\\{Dave}\\Top of Information Store\\Inbox 2024-01-22T10:10:10 2024-01-22T10:10:11" },
                 items.Select(Show));
             Assert.Equal(($"M_MAILBOX {Alice} alice {Alice}  ", "MDB01", "\\Inbox"), (Show(items[3].Parent), items[3].Database, items[3].MapiFolder));
         }
@@ -131,6 +138,12 @@ namespace ZalteTra.Tests
             Assert.Equal(new[] { "alice@zaltetra.local", "EX01/MDB01", "Inbox", "Inbox", "Inbox/My+Projects", "Inbox/My+Projects", "Inbox/My+Projects" },
                 coll.SortByPath().Select(i => i.Path));
             Assert.Equal("Inbox/My+Projects", coll.SortByPath(true).First().Path);
+            // a copy, and CopyTo, take the three items themselves
+            var array = new Es.ItemBase[coll.Count];
+            coll.CopyTo(array, 0);
+            Assert.Equal(new[] { "MDB01", "Inbox", "alice" }, array.Select(i => i.Name));
+            var copy = new Es.ItemCollection(coll);
+            Assert.Equal((3, 4), (copy.Count, copy.ChildCount));
         }
 
         class Rights : Es.MailboxPermission
@@ -171,6 +184,39 @@ namespace ZalteTra.Tests
                 Assert.StartsWith("ExchangeManagementShell::ParseRelocationPattern: ",
                     Assert.Throws<TargetInvocationException>(() => Relocate($"MDB01/{alice}=alice/Inbox==::==")).InnerException.Message);
             }
+        }
+
+        [Fact]
+        public void RestoreOfMailboxesAndEmailsRunsRestoreMailboxForEach()
+        {
+            using (var sb = new EsSandbox())
+            {
+                sb.Enter();
+                string msl = sb.Data("restore.msl"), db = $"IMAP:mailbox/{EsSandbox.Machine}/MDB01/";
+                File.WriteAllText(msl, $"\"{db}{sb.AdGuid("bob")}=bob\" U{T}\n\"{db}{Guid.NewGuid()}=gone/Top of Information Store/Inbox/Lost\" M{T}\n");
+                Es.ItemBase[] items = new Es.MslFileParser(msl).Parse();
+                Es.ExchangeManagementShell shell = Es.ExchangeManagementShell.Create(true);
+                shell.RestoreMailboxes(new[] { (Es.Mailbox)items[0] });
+                sb.Reload();
+                Assert.Contains(sb.Folder("bob", "Inbox").Items, i => i.Subject == "Deleted by mistake");
+                // an e-mail of a mailbox that is gone: its restore fails
+                Assert.Throws<Es.RestoreOperationException>(() => shell.RestoreEmails(new[] { (Es.Email)items[1] }));
+            }
+        }
+
+        [Fact]
+        public void ServerCertificateIsTrustedAndNamesTheServer()
+        {
+            // self-signed, CN=vm
+            var cert = new X509Certificate2(Convert.FromBase64String("MIIB+DCCAWGgAwIBAgIUc7T5WhbOQCYdjr4BzAMHdMmwsgswDQYJKoZIhvcNAQELBQAwDTELMAkGA1UEAwwCdm0wIBcNMjYxMjExMjI0ODQ2WhgPMjEyNjExMTcyMjQ4NDZaMA0xCzAJBgNVBAMMAnZtMIGfMA0GCSqGSIb3DQEBAQUAA4GNADCBiQKBgQDJWdEtX0ABRW5y47hQXUJ0ZPHf0EuxadHwj6DlNyhrH0nyWvLawdgPJJ/1M0jfSEhMgbiKQk1lSfZbd9eVnzulkzSzEdBwRvcS/FA/NPlwPWXM9H/mjekackZUg/TB33VI7gdBuSFH2ofip35Ufh5m6pSQqpi4E+dTeV78cgCXWwIDAQABo1MwUTAdBgNVHQ4EFgQUmnyhm+AfDuQH/pxrYAeQdu6PjV0wHwYDVR0jBBgwFoAUmnyhm+AfDuQH/pxrYAeQdu6PjV0wDwYDVR0TAQH/BAUwAwEB/zANBgkqhkiG9w0BAQsFAAOBgQA6VtG1Wz+WVD6IlQkcY9lql3DrVFNZi/DEaXP/R7RBSPRRtQi2aZdrxa2P7vEo3rqDCtq6uhJAqWFsxkw28Pt6vm128ETvCmF1q3kdB0y9nMOgnCATxvI3MrvWUeBs/gYgpqqw0F5qMdPHo/c6Efds8QOm+CX1fY3vZFObMWMMLQ=="));
+            var chain = new X509Chain();
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            Assert.False(chain.Build(cert));
+            bool Accepted(SslPolicyErrors errors) => Es.ExchangeServerManager.CertificateValidationCallBack(null, cert, chain, errors);
+            Assert.True(Accepted(SslPolicyErrors.None));
+            Assert.False(Accepted(SslPolicyErrors.RemoteCertificateChainErrors));
+            Assert.False(Accepted(SslPolicyErrors.RemoteCertificateChainErrors | SslPolicyErrors.RemoteCertificateNameMismatch));
+            Assert.False(Accepted(SslPolicyErrors.RemoteCertificateNameMismatch));
         }
 
         [Fact]

@@ -149,6 +149,8 @@ namespace System.Management.Automation.Runspaces
 
         public void Open() => Opened = true;
 
+        public void Close() => Opened = false;
+
         public Pipeline CreatePipeline() => new Pipeline(this);
     }
 

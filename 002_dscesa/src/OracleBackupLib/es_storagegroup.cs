@@ -209,7 +209,7 @@ namespace ZalteTra
                 }
                 else if(enEncoding == StringUncoding.ANSI)
                 {
-                    Console.OutputEncoding = Encoding.ASCII;
+                    Console.OutputEncoding = Encoding.Default;
                 }
             }
             catch(System.Exception ex)

@@ -159,7 +159,7 @@ namespace ZalteTra {
         #region public methods
         public bool IsChanged(long lSinceTime) {
             try {
-                if (m_dtCreated.ToFileTimeUtc () >= lSinceTime || m_dtReceived.ToFileTimeUtc () >= lSinceTime) {
+                if ((m_dtCreated != DateTime.MinValue && m_dtCreated.ToFileTimeUtc () >= lSinceTime) || m_dtReceived.ToFileTimeUtc () >= lSinceTime) {
                     return true;
                 }
             }

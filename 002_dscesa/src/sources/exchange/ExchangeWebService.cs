@@ -103,7 +103,7 @@ namespace ZalteTra
 
                     // Check windows features which are required by exchange 2010 
                     // Additional windowsfeature in Exchange 2010 for versions >= Windows Server 2008 R2
-                    if ((System.Environment.OSVersion.Version.Major >= 6) && (System.Environment.OSVersion.Version.Minor >= 1) && 
+                    if ((System.Environment.OSVersion.Version.Major > 6 || (System.Environment.OSVersion.Version.Major == 6 && System.Environment.OSVersion.Version.Minor >= 1)) && 
                             wfm.GetFeatures().FindById("321") == null) 
                     {
                         throw new WindowsFeatureMissingException("The Windows feature [WinRM IIS Ext] is not installed. Please install it and try again");
@@ -241,7 +241,7 @@ namespace ZalteTra
 
                     int iDesiredTimeOut = iDefaultTimeOut;
                     if (m_service.Timeout > iDesiredTimeOut)
-                        m_service.Timeout = m_service.Timeout * 10;
+                        iDesiredTimeOut = m_service.Timeout * 10;
                         
                     SbcEsTrace.WriteTrace("ExchangeWebService::GetItems: Set timeout of the EWS up to: {0}",iDesiredTimeOut);
                     m_service.Timeout = iDesiredTimeOut;
@@ -292,6 +292,7 @@ namespace ZalteTra
 			
             FindFoldersResults frSubFolders = null;
             Stack<Ews.Folder> stckFolders = new Stack<Ews.Folder>();
+            Stack<Folder> stckParents = new Stack<Folder>();
 
             FolderView subFoldView = new FolderView(nPageSize);
             // Tell the service just to work on these properties (make it a little more efficient)
@@ -306,16 +307,15 @@ namespace ZalteTra
             Folder parentFol = fol;
 
 			stckFolders.Push(srcFolder);
+            stckParents.Push(fol);
 			while (stckFolders.Count > 0)
 			{
                 Ews.Folder folScr = stckFolders.Pop();
+                parentFol = stckParents.Pop();
 
                 SbcEsTrace.WriteTrace("ExchangeWebService::GetFolders: Processing folder - [{0}]", folScr.DisplayName);
                 
 				string strFolderName = AdaptWellKnownFolder13(folScr);                
-
-                if (fol.SubFolders.FindByName(strFolderName) != null)
-                    parentFol = fol.SubFolders.FindByName(strFolderName) as Folder;
                 
                 subFoldView.Offset = 0;
                 do
@@ -345,6 +345,7 @@ namespace ZalteTra
                         parentFol.SubFolders.Add(fs);
 
                         stckFolders.Push(f);
+                        stckParents.Push(fs);
                     }
 
                     if (frSubFolders.MoreAvailable)
@@ -415,7 +416,7 @@ namespace ZalteTra
 
                     SbcEsTrace.WriteTrace(string.Format("ExchangeWebService::GetImapItems: Read items - [{0}]", emails.Count));
 
-                    return emails;
+                    throw;
                 }
                 
                 SbcEsTrace.WriteTrace(string.Format("ExchangeWebService::GetImapItems: Found items - [{0}]", findResults.Items.Count));

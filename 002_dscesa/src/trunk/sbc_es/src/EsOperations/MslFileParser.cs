@@ -76,7 +76,7 @@ namespace ZalteTra
                         {
 
                             string time1 = match.Groups["date"].Captures[0].ToString().Trim();
-                            string time0 = match.Groups["date"].Captures[1].ToString().Trim();
+                            string time0 = match.Groups["date"].Captures.Count > 1 ? match.Groups["date"].Captures[1].ToString().Trim() : string.Empty;
                             if ((itemtype == "M") || (itemtype == "Mn"))
                             {
                                 timeProcessed = ConvertToDateTime(time1);
@@ -228,10 +228,12 @@ namespace ZalteTra
         {
             DateTime? prTime = null;
 
-            if (datetime.Split(new char[] { ' ' }).Length > 1)
+            // the time follows the day's two digits, after any number of blanks
+            int iTime = datetime.LastIndexOf('-') + 3;
+            if (datetime.Length > iTime)
             {
-                string sdate = datetime.Split(new char[] { ' ' })[0]; // date
-                string stime = datetime.Split(new char[] { ' ' })[1]; // time
+                string sdate = datetime.Remove(iTime); // date
+                string stime = datetime.Substring(iTime).Trim(); // time
 
                 // check split
                 if ((sdate.Split(new char[] { '-' }).Length < 3) || (stime.Split(new char[] { ':' }).Length < 3))

@@ -396,6 +396,7 @@ namespace ZalteTra
                             else if (strVersion.Contains("8."))
                             {
                                 m_enExchangeVer = m_enExchangeVer == ExchangeServer.Version.Unknown ? ExchangeServer.Version.Exchange2007_SP1 : m_enExchangeVer;
+                                break;
                             }
                         }
                     }
@@ -859,7 +860,7 @@ namespace ZalteTra
             catch (Exception e)
             {
                 throw new RestoreOperationException(string.Format("ExchangeManagementShell::RestoreMailbox: Failed for mailbox [{0}]. {1}",
-                                                                            mailbox.Name, e.Message));
+                                                                            mailbox != null ? mailbox.Name : null, e.Message));
             }
         }
 
@@ -920,7 +921,7 @@ namespace ZalteTra
                         }
                     }
 
-                    pipeLine.Commands.Add(cmd);
+                    ExecuteCommand(cmd);
                 }
             }
             catch (Exception e)
@@ -989,6 +990,7 @@ namespace ZalteTra
                 {
                     ConnectMailbox((Mailbox)itemBase.Parent);
                     database.Refresh();
+                    sourceMailbox = (Mailbox)database.GetMailboxes().FindByName(itemBase.Parent.Name);
                 }
 
                 string sourceMailboxName = itemBase.Parent.Name;
@@ -1539,8 +1541,7 @@ namespace ZalteTra
             }
             catch (Exception e)
             {
-                Console.Error.WriteLine("ExchangeManagementShell::GetMailboxes: " + e.Message);
-                mailboxes = null;
+                throw new Exception("ExchangeManagementShell::GetMailboxStatistic: " + e.Message);
             }
 
             return mailboxes;
@@ -1711,7 +1712,7 @@ namespace ZalteTra
                         cmd.Parameters.Add("RSGDatabase", recoveryDatabase.Id);
                     }
 
-                    pipeLine.Commands.Add(cmd);
+                    ExecuteCommand(cmd);
                 }
 
             }
@@ -2471,9 +2472,9 @@ namespace ZalteTra
             {
                 PipelineReader<object> pipeLineError = null;
 
-                string strDatabaseId = mailbox.Database;
-
                 if (mailbox == null) { throw new ArgumentNullException("mailbox"); }
+
+                string strDatabaseId = mailbox.Database;
 
                 ExchangeServer exchangeServer = ServerManager.GetServer();
                 string strName = mailbox.Name;
@@ -2659,6 +2660,7 @@ namespace ZalteTra
 
         public bool InstallFeature(string strFeature)
         {
+            Runspace runspace = null;
             try
             {
                 if(m_buildNumber.iProductMajor <= 8)
@@ -2669,7 +2671,7 @@ namespace ZalteTra
                 // Import the ServerManager module into the PowerShell runspace.
                 iss.ImportPSModule(new string[] { "ServerManager" });
                 // Create the PowerShell runspace.
-                Runspace runspace = RunspaceFactory.CreateRunspace(iss);
+                runspace = RunspaceFactory.CreateRunspace(iss);
                 // Open the PowerShell runspace.
                 runspace.Open();
 
@@ -2700,7 +2702,7 @@ namespace ZalteTra
                     if (result.Properties["Name"].Value != null)
                     {
                         string strName = result.Properties["Name"].Value.ToString();
-                        if (strFeature.CompareTo(strFeature) != 0) { continue; }
+                        if (string.Compare(strName, strFeature, StringComparison.OrdinalIgnoreCase) != 0) { continue; }
                     }
 
                     bFond = true;
@@ -2737,6 +2739,10 @@ namespace ZalteTra
             catch (Exception e)
             {
                 throw new Exception("ExchangeManagementShell::InstallFeature: " + e.Message);
+            }
+            finally
+            {
+                if (runspace != null) { runspace.Close(); }
             }
 
             return false;

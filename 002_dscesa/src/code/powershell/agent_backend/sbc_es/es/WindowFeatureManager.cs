@@ -22,11 +22,12 @@ namespace ZalteTra
         public ItemCollection GetFeatures()
         {
             ItemCollection features = new ItemCollection();
+            Runspace runspace = null;
             try
             {
                 InitialSessionState iss = InitialSessionState.CreateDefault();
                 iss.ImportPSModule(new string[] { "ServerManager" });
-                Runspace runspace = RunspaceFactory.CreateRunspace(iss);
+                runspace = RunspaceFactory.CreateRunspace(iss);
                 runspace.Open();
 
                 Pipeline pipeLine = runspace.CreatePipeline();
@@ -45,6 +46,13 @@ namespace ZalteTra
             catch (Exception e)
             {
                 throw new Exception("WindowFeatureManager::GetFeatures: " + e.Message);
+            }
+            finally
+            {
+                if (runspace != null)
+                {
+                    runspace.Close();
+                }
             }
             return features;
         }

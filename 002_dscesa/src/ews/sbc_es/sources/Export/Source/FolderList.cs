@@ -206,7 +206,7 @@ namespace ZalteTra
                             foreach (Object o in resultPropColl[strProp])
                             {
                                 SbcEsTrace.WriteTrace("Processing attribute [{0}] with value [{1}] ", strProp, o as string);
-                                if (strProp.Contains("sAMAccountName") == true)
+                                if (strProp.IndexOf("sAMAccountName", StringComparison.OrdinalIgnoreCase) >= 0)
                                 {
                                     SbcEsTrace.WriteTrace("Got the 'sAMAccountName' [{0}] attribute for user {1}", o, m_strName);
                                     IEsConfiguration configuration = ExchangeServerManager.GetConfiguration();
@@ -357,6 +357,7 @@ namespace ZalteTra
 
             directoryAcl.AddAccessRule(ar);
             entry.CommitChanges();
+            entry.Close();
         }
         public string GetDomainName()
         {
@@ -385,7 +386,7 @@ namespace ZalteTra
                 if (sidBytes[6] != 0 || sidBytes[5] != 0)
                 {
                     string strAuth = String.Format
-                        ("0x{0:2x}{1:2x}{2:2x}{3:2x}{4:2x}{5:2x}",
+                        ("0x{0:x2}{1:x2}{2:x2}{3:x2}{4:x2}{5:x2}",
                         (Int16)sidBytes[1],
                         (Int16)sidBytes[2],
                         (Int16)sidBytes[3],
@@ -419,7 +420,7 @@ namespace ZalteTra
             }
             catch (Exception ex)
             {
-                return (ex.Message);
+                throw new Exception("ADUser::ConvertByteToStringSid: " + ex.Message);
             }
             return (strSid.ToString());
         }
@@ -651,7 +652,14 @@ namespace ZalteTra
         {
             try
             {
-                Parser parser = new Parser(Environment.CommandLine, this);
+                StringBuilder sbCmdLine = new StringBuilder("sbc_es.exe");
+                foreach (string strArg in cmdLine)
+                {
+                    // a word with blanks (or none at all) in quotes, its own quotes escaped
+                    string strWord = strArg.Replace("\"", "\\\"");
+                    sbCmdLine.Append(strArg.Length > 0 && strArg.IndexOfAny(new char[] { ' ', '\t' }) < 0 ? " " + strWord : " \"" + strWord + "\"");
+                }
+                Parser parser = new Parser(sbCmdLine.ToString(), this);
                 if (parser.Parse() == false)
                 {
                     throw new Exception("EwsCommandLine: failed call Parser::Parse()");
@@ -753,10 +761,9 @@ namespace ZalteTra
         {
             m_items = new ItemBase[other.Count];
             m_iCount = other.Count;
-            int iIndex = 0;
-            foreach (ItemBase i in other)
+            for (int iIndex = 0; iIndex < m_iCount; iIndex++)
             {
-                m_items[iIndex++] = i;
+                m_items[iIndex] = other.m_items[iIndex];
             }
         }
 
@@ -853,9 +860,9 @@ namespace ZalteTra
         */
         public void CopyTo(ItemBase[] array, int arrayIndex)
         {
-            foreach (ItemBase i in m_items)
+            for (int i = 0; i < m_iCount; i++)
             {
-                array[arrayIndex++] = i;
+                array[arrayIndex++] = m_items[i];
             }
         }
 

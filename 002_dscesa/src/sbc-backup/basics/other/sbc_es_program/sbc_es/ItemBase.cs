@@ -182,6 +182,10 @@ namespace ZalteTra
                         return string.Empty;
                     }
                 }
+                else
+                {
+                    return string.Empty;
+                }
 
                 return "\\" + pathParts[pathParts.Length - 1];
             }

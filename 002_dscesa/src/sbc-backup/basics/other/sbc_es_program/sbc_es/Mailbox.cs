@@ -87,6 +87,7 @@ namespace ZalteTra
             }
 
             m_subFolders = null;
+            m_bIsImapLoaded = false;
             System.GC.Collect();
         }
 
@@ -99,8 +100,8 @@ namespace ZalteTra
         {
             try
             {
-                if ((m_dtCreated.ToFileTimeUtc() >= lSinceTime) ||
-                    (m_dtChanged.ToFileTimeUtc() >= lSinceTime)
+                if ((m_dtCreated != DateTime.MinValue && m_dtCreated.ToFileTimeUtc() >= lSinceTime) ||
+                    (m_dtChanged != DateTime.MinValue && m_dtChanged.ToFileTimeUtc() >= lSinceTime)
                 )
                 {
                     return true;
@@ -118,6 +119,8 @@ namespace ZalteTra
             catch (Exception ex)
             {
                 SbcEsTrace.WriteTrace("Mailbox::IsChanged: Warning - [{0}]", ex.Message);
+                // not known to be unchanged
+                return true;
             }
 
             return false;

@@ -241,7 +241,7 @@ namespace ZalteTra
                 Mailbox pMailbox = new Mailbox((string)name);
 
                 //Check whether the mailbox processed
-                if (processed.Find(x => { return x.Contains(pMailbox.Name); }) != null)
+                if (processed.Find(x => { return x.Equals(pMailbox.Name, StringComparison.OrdinalIgnoreCase); }) != null)
                 {
                     continue;
                 }

@@ -91,6 +91,10 @@ namespace ZalteTra
                 {
                     operation.Execute();
                 }
+                else
+                {
+                    return (ES_ERROR);
+                }
 
                 return (ES_OK);
             }
@@ -182,8 +186,8 @@ namespace ZalteTra
                 return true;
             }
 
-            // If there are errors in the certificate chain, look at each error to determine the cause.
-            if ((sslPolicyErrors & System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors) != 0)
+            // If there are errors in the certificate chain (and only there), look at each error to determine the cause.
+            if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors)
             {
                 if (chain != null && chain.ChainStatus != null)
                 {
@@ -192,8 +196,8 @@ namespace ZalteTra
                         if ((certificate.Subject == certificate.Issuer) &&
                            (status.Status == System.Security.Cryptography.X509Certificates.X509ChainStatusFlags.UntrustedRoot))
                         {
-                            // Self-signed certificates with an untrusted root are valid. 
-                            continue;
+                            // A self-signed certificate with an untrusted root proves nothing: anyone can make one.
+                            return false;
                         }
                         else
                         {
@@ -207,9 +211,7 @@ namespace ZalteTra
                     }
                 }
 
-                // When processing reaches this line, the only errors in the certificate chain are 
-                // untrusted root errors for self-signed certificates. These certificates are valid
-                // for default Exchange server installations, so return true.
+                // When processing reaches this line, no status in the certificate chain is an error.
                 return true;
             }
             else
