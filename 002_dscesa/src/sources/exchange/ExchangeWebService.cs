@@ -103,7 +103,7 @@ namespace ZalteTra
 
                     // Check windows features which are required by exchange 2010 
                     // Additional windowsfeature in Exchange 2010 for versions >= Windows Server 2008 R2
-                    if ((System.Environment.OSVersion.Version.Major > 6 || (System.Environment.OSVersion.Version.Major == 6 && System.Environment.OSVersion.Version.Minor >= 1)) && 
+                    if ((System.Environment.OSVersion.Version >= new Version(6, 1)) && 
                             wfm.GetFeatures().FindById("321") == null) 
                     {
                         throw new WindowsFeatureMissingException("The Windows feature [WinRM IIS Ext] is not installed. Please install it and try again");

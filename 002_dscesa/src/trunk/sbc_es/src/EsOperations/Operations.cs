@@ -466,7 +466,7 @@ namespace ZalteTra
                         WindowFeatureManager pwrsholl = WindowFeatureManager.GetObject();
                         if (pwrsholl.GetFeatures().FindById("47") == null)
                             throw new WindowsFeatureMissingException("The Windows feature [RPC over HTTP proxy] is not installed. Please install it and try again");
-                        if ((Environment.OSVersion.Version.Major > 6 || (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor >= 1)) && 
+                        if ((Environment.OSVersion.Version >= new Version(6, 1)) && 
                             (pwrsholl.GetFeatures().FindById("321") == null))
                             throw new WindowsFeatureMissingException("The Windows feature [WinRM IIS Ext] is not installed. Please install it and try again");
                     }
