@@ -840,7 +840,7 @@ namespace ZalteTra
 			try { pSQLServer = CreateObject(strName); }
 			catch (Exception ex) { e = ex; }
 		}
-		static SQLServer s_sSQLServer;
+		static SQLServer s_sqlServer;
 		
 		/// <summary>
 		/// Creates the object.
@@ -850,11 +850,11 @@ namespace ZalteTra
 		/// </param>
 		public static SQLServer CreateObject (string strName)
 		{
-			if (s_sSQLServer == null)
+			if (s_sqlServer == null)
 			{
-				s_sSQLServer = new SQLServer(strName);
+				s_sqlServer = new SQLServer(strName);
 			}
-			return s_sSQLServer;
+			return s_sqlServer;
 		}
 		
 		/// <summary>
@@ -862,7 +862,7 @@ namespace ZalteTra
 		/// </summary>
 		public static SQLServer GetObject ()
 		{
-			return s_sSQLServer;
+			return s_sqlServer;
 		}
 	}
 
@@ -912,8 +912,8 @@ namespace ZalteTra
 					if (match != null && match.Success)
 					{
 						string strNodeName = string.Empty;
-						string strItem = string.Empty, strOffset = string.Empty;
-						char cMsSQLItemNode = '\0';
+						string strItem = string.Empty, strDocumentId = string.Empty;
+						char cItemType = '\0';
             
 						/*! item name node */
 						if (match.Groups["item"] != null)
@@ -926,7 +926,7 @@ namespace ZalteTra
 						/*! catch the msl item type, for example : /MSSQL/databases */
 						if (match.Groups["type"] != null)
 						{
-							cMsSQLItemNode = match.Groups["type"].Value.ToCharArray()[0];
+							cItemType = match.Groups["type"].Value.ToCharArray()[0];
 						}
             
 						/*! date minus date values */
@@ -945,15 +945,14 @@ namespace ZalteTra
 							string strName = strNameItem;
 							if (strNameItem.Contains("="))
 							{
-								strOffset = strNameItem.Split(new char[]{'='})[1];
+								strDocumentId = strNameItem.Split(new char[]{'='})[1];
 								strName = strNameItem.Remove(strNameItem.IndexOf('='));
 							}
 							arrTempItems[uParseIndex++] = strName;
 						}
             
 						SQLDatabase sqlDB = null;
-                        char docType = cMsSQLItemNode;
-			            switch (docType)
+			            switch (cItemType)
 			            {	
 						case 'M':
 						case 'f':
@@ -978,8 +977,8 @@ namespace ZalteTra
                             }
 							if (sqlDB.Documents == null)
 								sqlDB.Documents = new SPDocumentCollection();
-						    if (strOffset != string.Empty)
-						        sqlDB.Documents.Add(new SPDocument(new Guid(strOffset)));
+						    if (strDocumentId != string.Empty)
+						        sqlDB.Documents.Add(new SPDocument(new Guid(strDocumentId)));
 							continue;
 						}
 						throw new Exception("Not found the MS SQL Server on the system");
