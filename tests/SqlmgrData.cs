@@ -60,7 +60,7 @@ namespace ZalteTra.Tests
         // The backup client's GetServer on a fresh SQLManager singleton.
         public static SQLServer Connect()
         {
-            typeof(SQLManager).GetField("s_sSQLServer", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            typeof(SQLManager).GetField("s_sqlServer", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             new SQLManager().GetServer(Environment.MachineName, out ISQLServer server, out _Exception e);
             Assert.Null(e);
             return (SQLServer)server;

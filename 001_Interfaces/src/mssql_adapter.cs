@@ -437,8 +437,7 @@ namespace ZalteTra
 		public string LogicalName
 		{
 			get {
-				if (m_dbFile is DataFile) return ((DataFile)m_dbFile).Name;
-				return ((LogFile)m_dbFile).Name;
+				return m_dbFile.Name;
 			}
 		}
 		
@@ -449,8 +448,7 @@ namespace ZalteTra
 		public string FilePath
 		{
 			get { 
-				if (m_dbFile is DataFile) return ((DataFile)m_dbFile).FileName;
-				return ((LogFile)m_dbFile).FileName;
+				return m_dbFile.FileName;
 			}
 		}
 	}
@@ -468,7 +466,7 @@ namespace ZalteTra
 	/// <summary>
 	/// Implements file group of SQL server database.
 	/// </summary>
-	public class SQLFileGroup : System.Object
+	public class SQLFileGroup
 	{
 		protected FileGroup m_filegroup;
 		
@@ -548,13 +546,12 @@ namespace ZalteTra
 		{
 			if (name == null)
 				throw new ArgumentNullException("name");
-		    var assemblyName = name;
 		    var assemblyInfo = new AssemblyInfo();
 		    assemblyInfo.cchBuf = 1024; // should be fine...
 		    assemblyInfo.currentAssemblyPath = new String('\0', assemblyInfo.cchBuf); 
 		    IAssemblyCache assemblyCacheObject;
 		    var hr = CreateAssemblyCache(out assemblyCacheObject, 0);
-		    if (hr >= 0 && assemblyCacheObject.QueryAssemblyInfo(0, assemblyName, ref assemblyInfo) < 0)
+		    if (hr >= 0 && assemblyCacheObject.QueryAssemblyInfo(0, name, ref assemblyInfo) < 0)
 		        return null;
 		    return assemblyInfo.currentAssemblyPath;
 		}

@@ -49,9 +49,7 @@ namespace ZalteTra
         {
             get
             {
-                Type type = typeof(T);
-                Object obj = _instance.Current;
-                return Activator.CreateInstance(type, new Object[] { obj }) as T;
+                return Activator.CreateInstance(typeof(T), new Object[] { _instance.Current });
             }
         }
 

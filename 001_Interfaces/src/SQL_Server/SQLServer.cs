@@ -72,8 +72,7 @@ namespace ZalteTra
 				}
 				// Now the data files
 				foreach( SQLFile file in fg.Files) {
-                    string strDir = string.Empty;
-                    strDir = GetDbPath();
+                    string strDir = GetDbPath();
                     if (string.IsNullOrEmpty(strDir))
                     {
                         strDir = Path.GetDirectoryName(file.FilePath);
@@ -92,8 +91,7 @@ namespace ZalteTra
 			}
 			// Add the ldf now
 			foreach( SQLFile file in pOriginal.LogFilePath) {
-                string strDir = string.Empty;
-                strDir = GetDbLogPath();
+                string strDir = GetDbLogPath();
                 if (string.IsNullOrEmpty(strDir))
                 {
                     strDir = Path.GetDirectoryName(file.FilePath);
