@@ -57,22 +57,22 @@ namespace ZalteTra
             RegistryKey rootKey = Registry.LocalMachine;
 
             RegistryKey subKey = rootKey.OpenSubKey("SOFTWARE").OpenSubKey("Microsoft");
-            string[] exchangerKeyNames = subKey.GetSubKeyNames();
-            string exchangerKeyName = Array.Find(exchangerKeyNames, delegate (string x)
+            string[] exchangeKeyNames = subKey.GetSubKeyNames();
+            string exchangeKeyName = Array.Find(exchangeKeyNames, delegate (string x)
             { return x.Equals("ExchangeServer", StringComparison.OrdinalIgnoreCase); });
 
-            if (string.IsNullOrEmpty(exchangerKeyName))
+            if (string.IsNullOrEmpty(exchangeKeyName))
             {
-                exchangerKeyName = Array.Find(exchangerKeyNames, delegate (string x)
+                exchangeKeyName = Array.Find(exchangeKeyNames, delegate (string x)
                 { return x.Equals("Exchange", StringComparison.OrdinalIgnoreCase); });
 
-                if (string.IsNullOrEmpty(exchangerKeyName))
+                if (string.IsNullOrEmpty(exchangeKeyName))
                 {
                     throw new Exception("Failed to get Exchange registry key - 'ExchangeServer' or 'Exchange'");
                 }
             }
 
-            string setupKeyName = Array.Find(subKey.OpenSubKey(exchangerKeyName).GetSubKeyNames(), delegate (string x)
+            string setupKeyName = Array.Find(subKey.OpenSubKey(exchangeKeyName).GetSubKeyNames(), delegate (string x)
             { return (x.Equals("v15", StringComparison.OrdinalIgnoreCase) || x.Equals("v14", StringComparison.OrdinalIgnoreCase) || x.Equals("v8.0", StringComparison.OrdinalIgnoreCase) || x.Equals("v8", StringComparison.OrdinalIgnoreCase)); });
 
             if (string.IsNullOrEmpty(setupKeyName))
@@ -80,7 +80,7 @@ namespace ZalteTra
                 throw new Exception("Failed to get Exchange registry key - 'v15' or 'v14' or 'v8'");
             }
 
-            RegistryKey rkSetup = subKey.OpenSubKey(exchangerKeyName).OpenSubKey(setupKeyName).OpenSubKey("Setup");
+            RegistryKey rkSetup = subKey.OpenSubKey(exchangeKeyName).OpenSubKey(setupKeyName).OpenSubKey("Setup");
 
             m_buildNumber = new BuildNumber();
             m_buildNumber.iProductMajor = (Int32)rkSetup.GetValue("MsiProductMajor");
@@ -932,7 +932,7 @@ namespace ZalteTra
 
         //
         // Restore Imap to mailbox
-        // strExpPattern: include=db/Mailboxs,dest=db/Mailboxs_rel/test,subfolder=folder,targetfolder=/rel_test
+        // strPatternExp: include=db/Mailboxs,dest=db/Mailboxs_rel/test,subfolder=folder,targetfolder=/rel_test
         public void RestoreImap(ItemBase itemBase, string strPatternExp = "")
         {
             try
@@ -1522,10 +1522,10 @@ namespace ZalteTra
                     }
                     else { throw new System.Management.Automation.PSArgumentException("Failed to get property", "MailboxGuid"); }
 
-                    string strDN = string.Empty;
+                    string strDisplayName = string.Empty;
                     if (results[i].Properties["DisplayName"] != null)
                     {
-                        strDN = results[i].Properties["DisplayName"].Value.ToString();
+                        strDisplayName = results[i].Properties["DisplayName"].Value.ToString();
                     }
                     else { throw new System.Management.Automation.PSArgumentException("Failed to get property", "DisplayName"); }
 
@@ -1536,7 +1536,7 @@ namespace ZalteTra
                     }
                     else { throw new System.Management.Automation.PSArgumentException("Failed to get property", "OwnerADGuid"); }
 
-                    mailboxes.Add(new RecoveryMailbox(strMbGuid, strDN, strADGuid));
+                    mailboxes.Add(new RecoveryMailbox(strMbGuid, strDisplayName, strADGuid));
                 }
             }
             catch (Exception e)
@@ -1740,9 +1740,9 @@ namespace ZalteTra
                 // n1383: Additional access rights for S\System before creating Storage Group
                 if (m_buildNumber.iProductMajor == 8)
                 {
-                    ADUser addUser = new ADUser(m_strNTSystemUser, m_strNTSystemUser);
+                    ADUser systemUser = new ADUser(m_strNTSystemUser, m_strNTSystemUser);
                     string configDN = "CN=InformationStore," + ServerManager.GetServer().DistinguishedName;
-                    addUser.AddAclRuleForObject(configDN,
+                    systemUser.AddAclRuleForObject(configDN,
                                                 ActiveDirectoryRights.GenericAll,
                                                 AccessControlType.Allow);
                 }
@@ -1790,8 +1790,8 @@ namespace ZalteTra
 
                 if (m_buildNumber.iProductMajor == 8)
                 {
-                    ADUser addUser = new ADUser(m_strNTSystemUser, m_strNTSystemUser);
-                    addUser.AddAclRuleForObject(pStorageGroup.DistinguishedName,
+                    ADUser systemUser = new ADUser(m_strNTSystemUser, m_strNTSystemUser);
+                    systemUser.AddAclRuleForObject(pStorageGroup.DistinguishedName,
                                                 ActiveDirectoryRights.GenericAll,
                                                 AccessControlType.Allow);
                 }
@@ -2181,7 +2181,7 @@ namespace ZalteTra
                 {
                     string strLegacyDN = string.Empty;
                     strLegacyDN = GetPSObjectProperty(result, "LegacyDN").ToString();
-                    string strId1 = ((Guid)GetPSObjectProperty(result, "MailboxGuid")).ToString();
+                    string strMbGuid = ((Guid)GetPSObjectProperty(result, "MailboxGuid")).ToString();
                     string strDisplayName = string.Empty;
                     strDisplayName = GetPSObjectProperty(result, "DisplayName").ToString();
                     bool bArchiveMailbox = false;
@@ -2190,7 +2190,7 @@ namespace ZalteTra
                         bArchiveMailbox = (bool)GetPSObjectProperty(result, "IsArchiveMailbox");
                     }
 
-                    Mailbox mailbox = new Mailbox(strId1, strDisplayName);
+                    Mailbox mailbox = new Mailbox(strMbGuid, strDisplayName);
                     mailbox.LegacyExchangeDN = strLegacyDN;
                     mailbox.Archive = bArchiveMailbox;
                     mailbox.Parent = parent;
@@ -2956,9 +2956,9 @@ namespace ZalteTra
                 }
 
                 string strErrMessage = string.Empty;
-                foreach (ErrorRecord or in errors)
+                foreach (ErrorRecord errorRecord in errors)
                 {
-                    strErrMessage += or.ToString();
+                    strErrMessage += errorRecord.ToString();
                 }
 
                 throw new System.Exception(strErrMessage);

@@ -26,7 +26,7 @@ namespace ZalteTra {
     [ComVisible(true)]
     [Guid("9AF921BA-242A-4364-9262-4010366547AC")]
     public interface IExchangeServer07 {
-        void NewStorageGroup(string strName, bool bRecovery, out IItem pDatabase, out _Exception pEx);
+        void NewStorageGroup(string strName, bool bRecovery, out IItem pStorageGroup, out _Exception pEx);
         void GetStorageGroups(out IItemCollection items, out _Exception pEx);
     }
 

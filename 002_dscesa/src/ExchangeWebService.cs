@@ -166,9 +166,9 @@ namespace ZalteTra
                 ViewBase baseView = new FolderView(nPageSize);
                 baseView.PropertySet = new PropertySet(BasePropertySet.IdOnly, new PropertyDefinitionBase[] { FolderSchema.DisplayName });
 				
-				FolderId srcFolDst = new FolderId(WellKnownFolderName.PublicFoldersRoot);
+				FolderId srcFolder = new FolderId(WellKnownFolderName.PublicFoldersRoot);
                 ItemCollection pf = null;
-                pf = this.GetSubItems(srcFolDst, DateTime.MinValue, DateTime.MaxValue, false);
+                pf = this.GetSubItems(srcFolder, DateTime.MinValue, DateTime.MaxValue, false);
                 
                 if (pf != null)
                     pFolders.Concat(pf);

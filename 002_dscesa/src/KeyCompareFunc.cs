@@ -1,5 +1,5 @@
 using System;
 
 namespace ZalteTra {
-   public delegate Type KeyCompareFunc<ItemObject, Type>(ItemObject item);
+   public delegate TKey KeyCompareFunc<TItem, TKey>(TItem item);
 }

@@ -75,12 +75,12 @@ namespace ZalteTra
                         if (match.Groups["date"] != null)
                         {
 
-                            string time1 = match.Groups["date"].Captures[0].ToString().Trim();
-                            string time0 = match.Groups["date"].Captures.Count > 1 ? match.Groups["date"].Captures[1].ToString().Trim() : string.Empty;
+                            string strTimeProcessed = match.Groups["date"].Captures[0].ToString().Trim();
+                            string strTimeLast = match.Groups["date"].Captures.Count > 1 ? match.Groups["date"].Captures[1].ToString().Trim() : string.Empty;
                             if ((itemtype == "M") || (itemtype == "Mn"))
                             {
-                                timeProcessed = ConvertToDateTime(time1);
-                                timeLast = ConvertToDateTime(time0);
+                                timeProcessed = ConvertToDateTime(strTimeProcessed);
+                                timeLast = ConvertToDateTime(strTimeLast);
                             }
                         }
 

@@ -7,9 +7,9 @@ namespace ZalteTra
     // Writes an item's public properties, and nested ones down to the depth, on standard error
     public static class ObjectDumper
     {
-        public static void WriteToErr(string strText, int iDepth)
+        public static void WriteToErr(string strText, int iLevel)
         {
-            Console.Error.WriteLine(new string(' ', iDepth * 4) + strText);
+            Console.Error.WriteLine(new string(' ', iLevel * 4) + strText);
         }
 
         public static void WriteToErr(object obj, int iDepth)

@@ -463,11 +463,11 @@ namespace ZalteTra
                 {
                     if ((m_eLevel == GranularityLevel.ALL) || (m_eLevel == GranularityLevel.MAILBOXES))
                     {
-                        WindowFeatureManager pwrsholl = WindowFeatureManager.GetObject();
-                        if (pwrsholl.GetFeatures().FindById("47") == null)
+                        WindowFeatureManager wfm = WindowFeatureManager.GetObject();
+                        if (wfm.GetFeatures().FindById("47") == null)
                             throw new WindowsFeatureMissingException("The Windows feature [RPC over HTTP proxy] is not installed. Please install it and try again");
                         if ((Environment.OSVersion.Version >= new Version(6, 1)) && 
-                            (pwrsholl.GetFeatures().FindById("321") == null))
+                            (wfm.GetFeatures().FindById("321") == null))
                             throw new WindowsFeatureMissingException("The Windows feature [WinRM IIS Ext] is not installed. Please install it and try again");
                     }
                 }

@@ -110,16 +110,16 @@ namespace ZalteTra
             return databases;
         }
 
-        public void NewStorageGroup(string strName, bool bRecovery, out IItem pDatabase, out System.Runtime.InteropServices._Exception pEx)
+        public void NewStorageGroup(string strName, bool bRecovery, out IItem pStorageGroup, out System.Runtime.InteropServices._Exception pEx)
         {
-            pDatabase = null; pEx = null;
+            pStorageGroup = null; pEx = null;
             try
             {
                 StorageGroup storageGroup = new StorageGroup(strName);
                 storageGroup.Recovery = bRecovery;
                 storageGroup.Parent = this;
                 ExchangeManagementShell.Create(true).NewStorageGroup(storageGroup);
-                pDatabase = storageGroup;
+                pStorageGroup = storageGroup;
             }
             catch(Exception e)
             {

@@ -48,10 +48,10 @@ namespace ZalteTra
             // Current exe version
             string sFileVersion = FileVersionInfo.GetVersionInfo(assemb.Location).FileVersion;
             // Current assembly version
-            Version Version = assemb.GetName().Version;
+            Version version = assemb.GetName().Version;
             Console.WriteLine();
             Console.WriteLine("ZalteTra Exchange Web Service and Power Shell manager. Version: {0} Build: {1}", 
-                Version.ToString(), sFileVersion);
+                version.ToString(), sFileVersion);
             Console.WriteLine();
         }
 
