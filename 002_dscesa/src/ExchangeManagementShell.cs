@@ -442,7 +442,7 @@ namespace ZalteTra
 
             if(pExchangeServer == null)
             {
-                throw new Exception(string.Format("ExchangeManagementShell::GetExchangeServer: Not found the MS Exchange Server with version 15.[2|1|1], 14.* or 8.*"));
+                throw new Exception("ExchangeManagementShell::GetExchangeServer: Not found the MS Exchange Server with version 15.[2|1|1], 14.* or 8.*");
             }
 
             return pExchangeServer;
@@ -789,7 +789,7 @@ namespace ZalteTra
                 RecoveryDatabase = servDatabases.FindRecoveryForDatabase(mailbox.Database);
                 if (RecoveryDatabase == null)
                 {
-                    throw new Exception(string.Format("Failed to get recovery database"));
+                    throw new Exception("Failed to get recovery database");
                 }
 
                 Database database = (Database)servDatabases.FindByName(mailbox.Database);
@@ -871,7 +871,7 @@ namespace ZalteTra
             try
             {
                 Pipeline pipeLine = m_ExchangeRunSpace.CreatePipeline();
-                ItemCollection dbs = (ItemCollection)GetMailboxDatabases();
+                ItemCollection dbs = GetMailboxDatabases();
 
                 if (mailboxes == null) { throw new ArgumentException("Null-reference mailbox objectes specified", "mailboxes"); }
 
@@ -952,7 +952,7 @@ namespace ZalteTra
                 RecoveryDatabase = servDatabases.FindRecoveryForDatabase(itemBase.Database);
                 if (RecoveryDatabase == null)
                 {
-                    throw new Exception(string.Format("Failed to get recovery database."));
+                    throw new Exception("Failed to get recovery database.");
                 }
 
                 if (!RecoveryDatabase.Mounted)
@@ -1130,7 +1130,7 @@ namespace ZalteTra
             dbRecovery = servDatabases.FindRecoveryForDatabase(strDbName);
             if (dbRecovery == null)
             {
-                throw new Exception(string.Format("Failed to get recovery database."));
+                throw new Exception("Failed to get recovery database.");
             }
 
             if (!dbRecovery.Mounted)
@@ -1840,7 +1840,7 @@ namespace ZalteTra
                     string strDistinguishedName = string.Empty;
                     strDistinguishedName = (string)GetPSObjectProperty(result, "DistinguishedName");
                     string strLogFolderPath = string.Empty;
-                    strLogFolderPath = (string)GetPSObjectProperty(result, "LogFolderPath").ToString();
+                    strLogFolderPath = GetPSObjectProperty(result, "LogFolderPath").ToString();
                     string strId = string.Empty;
                     strId = ((Guid)GetPSObjectProperty(result, "Guid")).ToString();
                     string strName = (string)GetPSObjectProperty(result, "Name");
@@ -2301,10 +2301,10 @@ namespace ZalteTra
                     { strSamAccountName = results[i].Properties["SamAccountName"].Value.ToString(); }
                     
                     if (results[i].Properties["WhenCreated"] != null)
-                    { dtCreated = new DateTime?((DateTime)results[i].Properties["WhenCreated"].Value); }
+                    { dtCreated = (DateTime)results[i].Properties["WhenCreated"].Value; }
 
                     if (results[i].Properties["WhenChanged"] != null)
-                    { dtChanged = new DateTime?((DateTime)results[i].Properties["WhenChanged"].Value); }
+                    { dtChanged = (DateTime)results[i].Properties["WhenChanged"].Value; }
 
                     if (results[i].Properties["Guid"] != null)
                     { strGuid = results[i].Properties["Guid"].Value.ToString(); }
@@ -2867,7 +2867,7 @@ namespace ZalteTra
         protected void ParseRelocationPattern(string strPatternExp, string strMailboxName,
                                               out string strOriginalFolder, out Mailbox pTargetMailbox, out string strTargetFolder)
         {
-            ItemCollection mailboxes = (ItemCollection)GetMailboxes();
+            ItemCollection mailboxes = GetMailboxes();
 
             pTargetMailbox = null;
             strOriginalFolder = string.Empty;

@@ -167,8 +167,7 @@ namespace ZalteTra
                 baseView.PropertySet = new PropertySet(BasePropertySet.IdOnly, new PropertyDefinitionBase[] { FolderSchema.DisplayName });
 				
 				FolderId srcFolder = new FolderId(WellKnownFolderName.PublicFoldersRoot);
-                ItemCollection pf = null;
-                pf = this.GetSubItems(srcFolder, DateTime.MinValue, DateTime.MaxValue, false);
+                ItemCollection pf = this.GetSubItems(srcFolder, DateTime.MinValue, DateTime.MaxValue, false);
                 
                 if (pf != null)
                     pFolders.Concat(pf);
@@ -494,9 +493,7 @@ namespace ZalteTra
             lLessCriteria.Add(new SearchFilter.IsLessThan(ItemSchema.DateTimeReceived, dtFilterLess));
             lLessCriteria.Add(new SearchFilter.IsLessThan(ItemSchema.DateTimeCreated, dtFilterLess));
             lLessCriteria.Add(gFilter);
-            SearchFilter filter = new SearchFilter.SearchFilterCollection(LogicalOperator.And, lLessCriteria.ToArray());
-            
-            return filter;
+            return new SearchFilter.SearchFilterCollection(LogicalOperator.And, lLessCriteria.ToArray());
         }
 
         protected void GrantSEPUserFullPermissionToMailbox(Mailbox mbxUser)

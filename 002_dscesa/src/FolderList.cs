@@ -871,8 +871,7 @@ namespace ZalteTra
         */
         public bool Remove(ItemBase item)
         {
-            bool bDeleted = false;
-            return bDeleted;
+            return false;
         }
 
 
@@ -906,8 +905,7 @@ namespace ZalteTra
                     folderStack.Push(folder);
                     while (folderStack.Count > 0)
                     {
-                        Folder subFolder;
-                        subFolder = folderStack.Pop();
+                        Folder subFolder = folderStack.Pop();
                         if (subFolder.SubFolders != null)
                         {
                             for (int j = 0; j < subFolder.SubFolders.Count; j++)

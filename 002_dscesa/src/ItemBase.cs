@@ -213,11 +213,10 @@ namespace ZalteTra
 
         public virtual bool IsSameAs(ItemBase other)
         {
-            bool isIt = m_strName == other.m_strName &&
+            return m_strName == other.m_strName &&
                 m_strPath == other.m_strPath &&
                 m_strId   == other.m_strId   &&
                 m_type    == other.m_type;
-            return isIt;
         }
 
         public virtual void Dump(int iDepth)

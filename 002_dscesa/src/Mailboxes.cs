@@ -39,7 +39,7 @@ namespace ZalteTra
             m_strIdentity = strIdentity;
         }
 
-        public MailboxPermission(Type enType, string[] arrMailboxes) : base((Object[])arrMailboxes)
+        public MailboxPermission(Type enType, string[] arrMailboxes) : base(arrMailboxes)
         {
             m_enType = enType;
         }
@@ -166,7 +166,7 @@ namespace ZalteTra
             {
                 foreach (string name in m_objects)
                 {
-                    Mailbox mailbox = new Mailbox((string)name);
+                    Mailbox mailbox = new Mailbox(name);
 
                     List<MailboxPermission> ml = esh.GetMailboxPermission(mailbox);
                     MailboxPermission mp = ml.Find(x => { return x.User.EndsWith(esConfig.SAMAccount); });
@@ -182,7 +182,7 @@ namespace ZalteTra
             {
                 foreach (string name in processed)
                 {
-                    Console.WriteLine(@name);
+                    Console.WriteLine(name);
                 }
             }
         }
@@ -238,7 +238,7 @@ namespace ZalteTra
 
             foreach (string name in m_objects)
             {
-                Mailbox pMailbox = new Mailbox((string)name);
+                Mailbox pMailbox = new Mailbox(name);
 
                 //Check whether the mailbox processed
                 if (processed.Find(x => { return x.Equals(pMailbox.Name, StringComparison.OrdinalIgnoreCase); }) != null)

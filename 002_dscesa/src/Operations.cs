@@ -47,7 +47,7 @@ namespace ZalteTra
         }
         // Constructor
         public Browse(string strMailbox)
-            : base((Object)strMailbox)
+            : base(strMailbox)
         {
             try
             {
@@ -60,7 +60,7 @@ namespace ZalteTra
         }
 
         public Browse(string[] arrObjects)
-            : base((Object[])arrObjects)
+            : base(arrObjects)
         {
         }
 
@@ -281,7 +281,7 @@ namespace ZalteTra
             }
         }
         public MailboxRestore(string mailbox)
-            : base((Object)mailbox)
+            : base(mailbox)
         {
             try
             {
@@ -496,11 +496,11 @@ namespace ZalteTra
         {
             m_enType = eType;
         }
-        public MailboxOperation(OperationType eType, string strMailbox) : base((Object)strMailbox) 
+        public MailboxOperation(OperationType eType, string strMailbox) : base(strMailbox) 
         {
             m_enType = eType;
         }
-        public MailboxOperation(OperationType eType, string[] arrMailboxes) : base((Object[])arrMailboxes)
+        public MailboxOperation(OperationType eType, string[] arrMailboxes) : base(arrMailboxes)
         {
             m_enType = eType;
         }

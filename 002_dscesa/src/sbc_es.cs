@@ -23,7 +23,7 @@ namespace ZalteTra
 
         static EwsCommandLine s_ewsCmdLineParser = null;
         static IEsConfiguration s_ewsConfiguration = null;
-        static string s_strIniFilePath = Environment.CurrentDirectory.ToString() + "\\sbc_es.ini";
+        static string s_strIniFilePath = Environment.CurrentDirectory + "\\sbc_es.ini";
 
         private static void PrintUsage()
         {
