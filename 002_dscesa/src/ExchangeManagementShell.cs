@@ -199,7 +199,7 @@ namespace ZalteTra
                 {
                     SbcEsTrace.WriteTrace("The AD user [{0}] is not available in the domain",
                                                 esConfiguration.SAMAccount);
-                    sesamUser.Create(esConfiguration.Password, 32);
+                    sesamUser.Create(esConfiguration.Password, (int)ADUser.Members.Organization_Management);
                 }
 
                 //

@@ -87,9 +87,9 @@ namespace ZalteTra
                     
                     // If not available create the user
                     if (ver == ExchangeVersion.Exchange2007_SP1)
-                        esUser.Create(esConfig.Password, 64);
+                        esUser.Create(esConfig.Password, (int)ADUser.Members.Exchange_Organization_Administrators);
                     else
-                        esUser.Create(esConfig.Password, 32);
+                        esUser.Create(esConfig.Password, (int)ADUser.Members.Organization_Management);
                     
                     GrantSEPUserFullPermissionToAllMailboxes();
                 }
@@ -148,7 +148,7 @@ namespace ZalteTra
             get { return m_service.Timeout; }
             set 
             {
-                int iTimeOut = value * nPageSize;
+                int iTimeOut = value * 1000;
                 if (m_service.Timeout < iTimeOut)
                 {
                     m_service.Timeout = iTimeOut;

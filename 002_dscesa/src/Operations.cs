@@ -246,12 +246,12 @@ namespace ZalteTra
                 int varTimeout = IniFileManager.GetTimeout();
 
                 int[] arrIntTouts = { ExchangeWebService.iEWSTimeout / 1000, 
-                                    100, 
+                                    ExchangeWebService.iDefaultTimeOut / 1000, 
                                     varTimeout / 1000 };
                 Console.WriteLine("Timeout: {0}(sec) (default EWS={1}, default sbc_es={2}, SBC_ES_TIMEOUT={3})",
                         arrIntTouts.Max(),
                         ExchangeWebService.iEWSTimeout / 1000,
-                        100,
+                        ExchangeWebService.iDefaultTimeOut / 1000,
                         varTimeout / 1000); 
                 Console.WriteLine();
             }
@@ -449,7 +449,7 @@ namespace ZalteTra
                     {
                         SbcEsTrace.WriteTrace("The AD user [{0}] is not available in the domain", iconfig.SAMAccount);
                         // try to create & authenticate under the 'Administrator' group
-                        user.Create(iconfig.Password, 32); 
+                        user.Create(iconfig.Password, (int)ADUser.Members.Organization_Management); 
                     }
 
                     // enable mailbox for the user
